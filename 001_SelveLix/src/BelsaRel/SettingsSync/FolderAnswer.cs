@@ -1,0 +1,8 @@
+namespace BelsaRel.SettingsSync;
+
+public enum FolderAnswer
+{
+    UseFolderSettings,
+    UseThisComputersSettings,
+    Neither,
+}

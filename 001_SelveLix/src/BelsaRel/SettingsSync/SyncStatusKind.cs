@@ -1,0 +1,9 @@
+namespace BelsaRel.SettingsSync;
+
+public enum SyncStatusKind
+{
+    Off,
+    Synced,
+    Waiting,
+    Invalid,
+}

@@ -1,0 +1,8 @@
+namespace SelveLix.Core.Reviews;
+
+public enum ReviewField
+{
+    Rating,
+    Name,
+    Text,
+}
