@@ -61,7 +61,7 @@ internal static class AppSettingsSync
 					}));
 		// Defaults to "system".
 		settings.Add(SyncSetting.String("general.language", "Language",
-			() => p.Language, v => p.Language = v, "system", SyncScope.InstallOnly));
+			() => p.Language, v => p.Language = v, "system", SyncScope.System));
 		return settings;
 	}
 

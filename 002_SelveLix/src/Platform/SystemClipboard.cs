@@ -46,7 +46,7 @@ namespace SelveLix.Platform
 
             try
             {
-                var formats = await clipboard.GetFormatsAsync();
+                var formats = (await clipboard.GetDataFormatsAsync()).Select(f => f.Identifier).ToList();
                 string type = null;
                 foreach (string candidate in TextTypes)
                     if (formats.Contains(candidate)) { type = candidate; break; }

@@ -42,7 +42,7 @@ public static class Diagnose
             // Missing native WebKitGTK libraries surface as the exceptions caught below, reported
             // as "missing" with the message.
             var info = Avalonia.Platform.WebViewAdapterInfo.GetAdapterInfo(
-                Avalonia.Platform.WebViewAdapterType.Gtk);
+                Avalonia.Platform.WebViewAdapterType.WebKitGtk);
             output.WriteLine("web view: WebKitGTK " + (info.IsInstalled
                 ? info.Version?.ToString() ?? "installed"
                 : "missing (" + info.UnavailableReason + ")"));

@@ -356,8 +356,8 @@ partial class MainWindow
             // Messages are handed to the UI thread before any state is touched.
             if (body != null) Avalonia.Threading.Dispatcher.UIThread.Post(() => Receive(body));
         };
-        _web.ProcessTerminated += (_, _) =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(DisplayStopped);
+        _web.AdapterCreated += (_, e) => WebProcess.OnTerminated(e.TryGetPlatformHandle(), () =>
+            Avalonia.Threading.Dispatcher.UIThread.Post(DisplayStopped));
         _webHolder = new Border { Child = _web };
         Settings = new SettingsPanel(this);
 

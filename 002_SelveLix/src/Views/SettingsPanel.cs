@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
 using SelveLix.Core.Deck;
 using SelveLix.Foundation;
 using SelveLix.Resources;

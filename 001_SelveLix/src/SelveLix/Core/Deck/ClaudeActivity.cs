@@ -1,4 +1,3 @@
-using SelveLix.Core.Diagnostics;
 using Microsoft.Win32;
 
 namespace SelveLix.Core.Deck;

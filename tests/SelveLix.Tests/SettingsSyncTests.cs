@@ -1,0 +1,134 @@
+using System.ComponentModel;
+using System.Text.Json.Nodes;
+using BelsaRel.SettingsSync;
+using Xunit;
+
+namespace SelveLix.Tests;
+
+public sealed class SettingsSyncTests : IDisposable
+{
+    private sealed class Prefs : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler? PropertyChanged;
+        public string Theme { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Theme))); } } = "default";
+        public bool Updates { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Updates))); } } = true;
+        public string? Language { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Language))); } } = "de";
+    }
+
+    private readonly string _root = Directory.CreateTempSubdirectory("sync-test").FullName;
+    private readonly List<SettingsSyncEngine> _engines = [];
+    private string Shared => Path.Combine(_root, "shared");
+    private string FileIn(string folder) => Path.Combine(folder, "deck.settings.json");
+
+    public void Dispose()
+    {
+        _engines.ForEach(e => e.Dispose());
+        Directory.Delete(_root, true);
+    }
+
+    /// An engine with its own settings folder, synchronous post, and a signal for Applied.
+    private (SettingsSyncEngine Engine, ManualResetEventSlim Applied) Engine(Prefs p, string name, string version = "1.2.0")
+    {
+        var engine = new SettingsSyncEngine("deck", version, Path.Combine(_root, name), [
+            SyncSetting.String("terminal.theme", "Theme", () => p.Theme,
+                v => p.Theme = v is "default" or "deck" ? v : throw new ArgumentException(null, nameof(v))),
+            SyncSetting.Bool("updates.check_automatically", "Updates", () => p.Updates, v => p.Updates = v),
+            SyncSetting.String("general.language", "Language", () => p.Language, v => p.Language = v, "system", SyncScope.System),
+        ], a => a());
+        var applied = new ManualResetEventSlim();
+        engine.Attach(p);
+        engine.Applied += applied.Set;
+        engine.Start();
+        _engines.Add(engine);
+        return (engine, applied);
+    }
+
+    /// The folder appears at once with its file, as a mount would.
+    private void WriteShared(string json)
+    {
+        var staging = Directory.CreateDirectory(Path.Combine(_root, "staging")).FullName;
+        File.WriteAllText(FileIn(staging), json);
+        Directory.Move(staging, Shared);
+    }
+
+    [Fact]
+    public void ChangeOnOneComputerReachesTheOther()
+    {
+        Prefs a = new() { Language = null }, b = new();
+        var (one, _) = Engine(a, "a");
+        var (two, applied) = Engine(b, "b");
+        Directory.CreateDirectory(Shared);
+        one.Choose(Shared, FolderAnswer.UseThisComputersSettings);
+        two.Choose(Shared, FolderAnswer.UseFolderSettings);
+        Assert.True(applied.IsSet);
+        // The System setting has its own root; its default stands for null.
+        Assert.Equal("system", JsonNode.Parse(File.ReadAllText(FileIn(Shared)))!["system"]!["general.language"]!.GetValue<string>());
+        Assert.Null(b.Language);
+        applied.Reset();
+        a.Theme = "deck";
+        Assert.True(applied.Wait(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
+        Assert.Equal("deck", b.Theme);
+        Assert.Equal(SyncStatusKind.Synced, two.Status);
+        // The chosen folder is remembered under the settings folder.
+        two.Dispose();
+        Assert.Equal(Shared, Engine(new(), "b").Engine.Folder);
+    }
+
+    [Theory]
+    [InlineData("{ \"app\": ", SyncFileProblem.InvalidJson)]
+    [InlineData("[1, 2]", SyncFileProblem.InvalidJson)]
+    [InlineData("{\"app\":\"notes\",\"version\":\"1.0\",\"shared\":{}}", SyncFileProblem.OtherApp)]
+    [InlineData("{\"app\":\"deck\",\"version\":\"1.10\",\"shared\":{}}", SyncFileProblem.NewerFormat)]
+    public void InvalidFileIsReportedAndLeftUntouched(string json, SyncFileProblem problem)
+    {
+        WriteShared(json);
+        var p = new Prefs();
+        var (engine, applied) = Engine(p, "a");
+        engine.Choose(Shared, FolderAnswer.UseThisComputersSettings);
+        Assert.Equal((SyncStatusKind.Invalid, problem), (engine.Status, engine.Problem));
+        engine.Choose(Shared, FolderAnswer.UseFolderSettings);
+        Assert.Equal(SyncStatusKind.Invalid, engine.Status);
+        Assert.Equal(json, File.ReadAllText(FileIn(Shared)));
+        Assert.False(applied.IsSet);
+    }
+
+    [Fact]
+    public void MissingFolderWaitsAndIsPickedUpWhenItReturns()
+    {
+        var p = new Prefs();
+        var (engine, applied) = Engine(p, "a");
+        engine.Choose(Shared, FolderAnswer.UseFolderSettings);
+        Assert.Equal(SyncStatusKind.Waiting, engine.Status);
+        WriteShared("{\"app\":\"deck\",\"version\":\"1.2\",\"shared\":{\"terminal.theme\":\"deck\"}}");
+        Assert.True(applied.Wait(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
+        Assert.Equal("deck", p.Theme);
+        Assert.Equal(SyncStatusKind.Synced, engine.Status);
+    }
+
+    [Fact]
+    public void RejectedValueIsSkipped()
+    {
+        WriteShared("{\"app\":\"deck\",\"version\":\"1.0\",\"shared\":{\"terminal.theme\":\"neon\",\"updates.check_automatically\":false}}");
+        var p = new Prefs();
+        var (engine, applied) = Engine(p, "a");
+        engine.Choose(Shared, FolderAnswer.UseFolderSettings);
+        Assert.True(applied.IsSet);
+        Assert.Equal(("default", false), (p.Theme, p.Updates));
+    }
+
+    [Theory]
+    [InlineData(FolderAnswer.UseFolderSettings, "deck", "deck")]
+    [InlineData(FolderAnswer.UseThisComputersSettings, "default", "default")]
+    [InlineData(FolderAnswer.Neither, "default", "deck")]
+    public void FolderAnswerDecidesWhichSettingsWin(FolderAnswer answer, string here, string there)
+    {
+        WriteShared("{\"app\":\"deck\",\"version\":\"1.2\",\"shared\":{\"terminal.theme\":\"deck\"}}");
+        var p = new Prefs();
+        var (engine, _) = Engine(p, "a");
+        Assert.True(engine.HoldsSettings(Shared));
+        engine.Choose(Shared, answer);
+        Assert.Equal(here, p.Theme);
+        Assert.Equal(there, JsonNode.Parse(File.ReadAllText(FileIn(Shared)))!["shared"]!["terminal.theme"]!.GetValue<string>());
+        Assert.Equal(answer == FolderAnswer.Neither ? null : Shared, engine.Folder);
+    }
+}
