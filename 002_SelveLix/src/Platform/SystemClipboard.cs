@@ -46,7 +46,10 @@ namespace SelveLix.Platform
 
             try
             {
-                var formats = (await clipboard.GetDataFormatsAsync()).Select(f => f.Identifier).ToList();
+                var available = await clipboard.GetDataFormatsAsync();
+                // Avalonia 12 offers the system's text types as its one Text format.
+                if (available.Contains(DataFormat.Text)) return (await clipboard.TryGetTextAsync())?.Replace("\0", "");
+                var formats = available.Select(f => f.Identifier).ToList();
                 string type = null;
                 foreach (string candidate in TextTypes)
                     if (formats.Contains(candidate)) { type = candidate; break; }

@@ -70,7 +70,7 @@
    * {sessionId}, a cut one of 20 to 35 characters {prefix}; the rest is the session name.
    */
   function titleIdentity(title) {
-    const m = /^\s*([0-9a-f-]+)(.*)$/is.exec(title || '');
+    const m = /^\s*([0-9a-f-]+)(?![\p{L}\p{N}-])(.*)$/isu.exec(title || '');
     if (!m) return null;
     const sessionName = m[2].replace(/^[^\p{L}\p{N}]+/u, '').trim();
     if (uuid.test(m[1])) return { sessionId: m[1].toLowerCase(), sessionName };

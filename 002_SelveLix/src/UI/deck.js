@@ -91,8 +91,8 @@ function render() {
   fill(tabbar, ...(w ? w.tabs.map((tb, i) => h('div', {
     className: 'tab' + (i === w.current ? ' on' : ''), title: tabName(tb), role: 'tab',
     onclick: () => selectTab(i), ondblclick: () => renameTab(i), onauxclick: e => e.button === 1 && closeTab(i)
-  }, h('span', {}, tabName(tb)), h('button', { className: 'icon', title: t('Web_CloseTab'), onclick: e => { e.stopPropagation(); closeTab(i); } }, '×'))) : []),
-  w ? h('button', { className: 'icon', title: t('Web_NewTabShortcut'), 'aria-label': t('Web_NewTab'), onclick: addTab }, '+') : null);
+  }, h('span', {}, tabName(tb)), h('button', { className: 'icon', title: t('Web_CloseTab'), onclick: e => { e.stopPropagation(); closeTab(i); } }, '\uf368'))) : []),
+  w ? h('button', { className: 'icon', title: t('Web_NewTabShortcut'), 'aria-label': t('Web_NewTab'), onclick: addTab }, '\uf109') : null);
   const all = state.workspaces.flatMap(x => x.tabs);
   for (const [tb, view] of views) if (!all.includes(tb)) { view.remove(); views.delete(tb); }
   for (const tb of all) {
@@ -154,9 +154,9 @@ function head(p, status) {
   const l = p.leaf, tool = (glyph, key, action) => h('button', { className: 'icon', title: t(key), 'aria-label': t(key), onclick: action }, glyph);
   fill(p.head, h('b', {}, titles[l.profile] || t('Web_ChooseProfile')), h('span', { title: l.directory || '' }, l.directory || ''),
     l.sessionName ? h('span', {}, l.sessionName) : null, h('span', { className: 'state' }, t('Web_State' + p.status)),
-    p.term ? [tool('⧉', 'Web_Copy', () => copy(p)), tool('📋', 'Web_Paste', () => paste(p))] : null,
-    tool('◫', 'Web_SplitRightTitle', () => splitPane(p, 'row')), tool('⬓', 'Web_SplitDownTitle', () => splitPane(p, 'column')),
-    tool('×', 'Web_ClosePane', () => closePane(p)));
+    p.term ? [tool('\uf32b', 'Web_Copy', () => copy(p)), tool('\uf2d5', 'Web_Paste', () => paste(p))] : null,
+    tool('\ueb60', 'Web_SplitRightTitle', () => splitPane(p, 'row')), tool('\ueb59', 'Web_SplitDownTitle', () => splitPane(p, 'column')),
+    tool('\uf369', 'Web_ClosePane', () => closePane(p)));
 }
 
 function palette() {
@@ -385,7 +385,7 @@ function showForm(p, error) {
     const fields = ['host', 'source', 'destination', 'sessionId'].filter(value).map(k => ({ [k]: value(k) }));
     cancelCloud();
     for (const k of Object.keys(l)) if (k !== 'paneKey') delete l[k];
-    Object.assign(l, { profile, directory: value('directory') }, ...fields, chosen.id && chosen.id === l.sessionId && chosen.name ? { sessionName: chosen.name } : null, more);
+    Object.assign(l, { profile, directory: value('directory') }, ...fields, chosen.name && chosen.id === value('sessionId') ? { sessionName: chosen.name } : null, more);
     p.fromForm = true;
     changed();
     start(p);

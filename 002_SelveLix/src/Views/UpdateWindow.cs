@@ -81,7 +81,7 @@ public sealed class UpdateWindow : Window
     {
         if (_cancel != null) return;
         var cancel = _cancel = new CancellationTokenSource();
-        Title = Strings.Update_ProgressTitle;
+        Title = _heading.Text = Strings.Update_ProgressTitle;
         _notes.IsVisible = false;
         _progress.IsVisible = _progress.IsIndeterminate = true;
         _text.Text = Strings.Update_Preparing;

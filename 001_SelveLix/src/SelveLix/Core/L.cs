@@ -3,7 +3,7 @@ using System.Globalization;
 namespace SelveLix.Core;
 
 /// <summary>The Core's user-facing texts: the resource for Strings.Culture, else the English given.</summary>
-public static class L
+internal static class L
 {
     public static string T(string key, string english) =>
         Resources.Strings.ResourceManager.GetString(key, Resources.Strings.Culture) ?? english;

@@ -39,7 +39,11 @@ public sealed class Pty : IDisposable
         return new Pty(Task.Run(() => PtyProvider.SpawnAsync(options, CancellationToken.None)).GetAwaiter().GetResult());
     }
 
-    public void Resize(int columns, int rows) => _connection.Resize(columns, rows);
+    /// <summary>Does nothing once disposed, since the descriptor's number may belong to another file by then.</summary>
+    public void Resize(int columns, int rows)
+    {
+        if (Volatile.Read(ref _disposed) == 0) _connection.Resize(columns, rows);
+    }
 
     /// <summary>Hangs up the child and closes the terminal, which ends a blocked read.</summary>
     public void Dispose()
