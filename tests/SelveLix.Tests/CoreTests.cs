@@ -127,7 +127,7 @@ public class CoreTests
         }
         // The terminal reports EIO once the child has gone.
         catch (IOException) { }
-        Assert.Contains("hello|bar baz|unset|21 81", output.ToString());
+        Assert.Contains("hello|bar baz|unset|21 81\r\n", output.ToString());
         Assert.Equal(3, await pty.Exit.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
     }
 }

@@ -25,14 +25,14 @@ const palettes = {
 let settings = { defaultProfile: 'shell', defaultDirectory: '', terminalTheme: 'default', profiles: {} };
 let state = { workspaces: [], current: 0 };
 const panes = new Map(), byId = new Map(), views = new Map(), requests = new Map();
-let nextId = 1;
+let nextId = 1, lastBar = '';
 const deck = document.getElementById('deck'), tabbar = document.getElementById('tabbar'), stage = document.getElementById('stage');
 
 function h(tag, props, ...children) {
   const el = document.createElement(tag);
   for (const [k, v] of Object.entries(props || {})) {
     if (k.startsWith('on')) el.addEventListener(k.slice(2), v);
-    else if (k in el && k !== 'list') el[k] = v;
+    else if (k in el) el[k] = v;
     else if (v != null) el.setAttribute(k, v);
   }
   return fill(el, ...children);
@@ -79,8 +79,9 @@ const folderFor = profile => ((settings.profiles || {})[profile] || {}).director
 /** Redraws the bar and every tab view, sends the workspace bar to the host and saves the layout. */
 function changed() {
   render();
-  const w = ws();
-  send({ type: 'workspaces', items: state.workspaces.map(x => x.name), current: w ? state.current : -1, vertical: !!(w && w.vertical) });
+  const w = ws(), bar = { type: 'workspaces', items: state.workspaces.map(x => x.name), current: w ? state.current : -1, vertical: !!(w && w.vertical) };
+  // Only a changed bar is sent: the host redraws its tabs from it, which would swallow a double click.
+  if (JSON.stringify(bar) !== lastBar) send(bar), (lastBar = JSON.stringify(bar));
   save();
 }
 
@@ -118,6 +119,7 @@ function build(node) {
   const size = () => { first.style.flex = `${node.ratio} 1 0`; second.style.flex = `${1 - node.ratio} 1 0`; };
   const bar = h('div', { className: 'divider', role: 'separator', title: t('Web_ResizePanes') });
   bar.onpointerdown = e => {
+    e.preventDefault();
     bar.setPointerCapture(e.pointerId);
     bar.onpointermove = m => {
       const r = box.getBoundingClientRect(), row = node.direction === 'row';
@@ -154,7 +156,7 @@ function head(p, status) {
   const l = p.leaf, tool = (glyph, key, action) => h('button', { className: 'icon', title: t(key), 'aria-label': t(key), onclick: action }, glyph);
   fill(p.head, h('b', {}, titles[l.profile] || t('Web_ChooseProfile')), h('span', { title: l.directory || '' }, l.directory || ''),
     l.sessionName ? h('span', {}, l.sessionName) : null, h('span', { className: 'state' }, t('Web_State' + p.status)),
-    p.term ? [tool('\uf32b', 'Web_Copy', () => copy(p)), tool('\uf2d5', 'Web_Paste', () => paste(p))] : null,
+    p.term && p.form.hidden ? [tool('\uf32b', 'Web_Copy', () => copy(p)), tool('\uf2d5', 'Web_Paste', () => paste(p))] : null,
     tool('\ueb60', 'Web_SplitRightTitle', () => splitPane(p, 'row')), tool('\ueb59', 'Web_SplitDownTitle', () => splitPane(p, 'column')),
     tool('\uf369', 'Web_ClosePane', () => closePane(p)));
 }
@@ -408,6 +410,7 @@ window.deckReceive = m => {
   switch (m.type) {
     case 'init':
       settings = m.settings || settings;
+      lastBar = '';
       state = core.restore(m.workspace);
       if (!state.workspaces.length) return workspaceCommand({ command: 'add' });
       return changed();

@@ -14,6 +14,14 @@ public sealed class Pty : IDisposable
     {
         _connection = connection;
         Stream = new Duplex(connection.ReaderStream, connection.WriterStream);
+        // The library leaves output processing off, so a line feed would not return the cursor:
+        // OPOST and ONLCR are turned on as a terminal has them.
+        var termios = new byte[64];
+        if (tcgetattr(Descriptor, termios) == 0)
+        {
+            BitConverter.TryWriteBytes(termios.AsSpan(4), BitConverter.ToUInt32(termios, 4) | OPOST | ONLCR);
+            tcsetattr(Descriptor, 0, termios);
+        }
         connection.ProcessExited += (_, e) => _exit.TrySetResult(e.ExitCode);
         // A child that ended before the handler was attached is caught here.
         if (connection.WaitForExit(0)) _exit.TrySetResult(connection.ExitCode);
@@ -50,13 +58,23 @@ public sealed class Pty : IDisposable
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         // The library's streams do not own the terminal's descriptor, so it is closed here.
-        int descriptor = (int)((FileStream)_connection.ReaderStream).SafeFileHandle.DangerousGetHandle();
+        int descriptor = Descriptor;
         _connection.Dispose();
         close(descriptor);
     }
 
+    private int Descriptor => (int)((FileStream)_connection.ReaderStream).SafeFileHandle.DangerousGetHandle();
+
+    private const uint OPOST = 1, ONLCR = 4;
+
     [DllImport("libc", SetLastError = true)]
     private static extern int close(int descriptor);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int tcgetattr(int descriptor, byte[] termios);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int tcsetattr(int descriptor, int actions, byte[] termios);
 
     /// <summary>Reads from one stream and writes to the other.</summary>
     private sealed class Duplex(Stream reader, Stream writer) : Stream
