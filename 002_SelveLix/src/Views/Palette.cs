@@ -13,6 +13,7 @@ internal static class Palette
 {
     static readonly (string Key, Color Light, Color Dark)[] s_colors =
     [
+        ("SolidBackgroundFillColorBaseBrush", Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x20)),
         ("TextFillColorSecondaryBrush", Color.FromArgb(0x9E, 0, 0, 0), Color.FromArgb(0xC5, 0xFF, 0xFF, 0xFF)),
         ("AccentTextFillColorPrimaryBrush", App.Accent, App.AccentTextDark),
         ("DividerStrokeColorDefaultBrush", Color.FromArgb(0x0F, 0, 0, 0), Color.FromArgb(0x15, 0xFF, 0xFF, 0xFF)),

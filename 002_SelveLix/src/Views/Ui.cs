@@ -13,8 +13,12 @@ internal static class Ui
     /// <summary>Monospace families in order of preference.</summary>
     public static FontFamily Monospace { get; } = new("DejaVu Sans Mono, Liberation Mono, Noto Sans Mono, monospace");
 
-    /// <summary>Gives a window the app's icon before it opens.</summary>
-    public static void Prepare(Window window) => AppIcons.Apply(window);
+    /// <summary>Gives a window the app's icon and the base colour the Palette's card brushes are made for.</summary>
+    public static void Prepare(Window window)
+    {
+        AppIcons.Apply(window);
+        window.Brush(Window.BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
+    }
 
     /// <summary>Shows the window, or brings it back from the taskbar and to the front.</summary>
     public static void Present(Window window)

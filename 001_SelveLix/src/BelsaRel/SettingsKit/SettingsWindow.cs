@@ -38,6 +38,8 @@ public sealed class SettingsView : Grid
         _context = new SettingsContext(config);
         ColumnDefinitions = new ColumnDefinitions("220,*");
         RowDefinitions = new RowDefinitions("*,Auto");
+        // The window's own Fluent background is black in the dark theme.
+        this.Themed(BackgroundProperty, "SystemControlBackgroundChromeMediumBrush");
 
         foreach (var section in config.Sections)
             _list.Items.Add(new ListBoxItem
