@@ -90,6 +90,16 @@ public sealed class CoreProfilesTests : CoreEnvironment
         Assert.Throws<ArgumentException>(() => Resolve(profile, request));
     }
 
+    [Theory]
+    [InlineData("ssh", """{}""", "Host or saved session")]
+    [InlineData("scp", """{"destination":"b"}""", "Source")]
+    [InlineData("scp", """{"source":"a"}""", "Destination")]
+    public void AFieldErrorNamesTheField(string profile, string request, string field)
+    {
+        Fake(profile);
+        Assert.Contains(field, Assert.Throws<ArgumentException>(() => Resolve(profile, request)).Message);
+    }
+
     [Fact]
     public void FtpNeedsAClientAndTakesAnOptionalHost()
     {

@@ -48,7 +48,7 @@ public static class Profiles
     private static string FieldName(string name) => name switch
     {
         "source" => L.T("Web_FieldSource", "Source"),
-        "host" => L.T("Web_FieldDestination", "Destination"),
+        "host" => L.T("Web_FieldHostOrSession", "Host or saved session"),
         _ => L.T("Web_FieldDestination", "Destination"),
     };
 
