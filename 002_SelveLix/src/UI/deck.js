@@ -224,7 +224,7 @@ function codexTitle(p, title) {
     if (found.prefix === l.sessionPrefix || String(l.sessionId).startsWith(found.prefix.toLowerCase())) return;
     l.sessionPrefix = found.prefix;
     delete l.sessionId;
-    send({ type: 'resolveIdentity', id: p.id, paneKey: l.paneKey, prefix: found.prefix, sessionName: found.sessionName });
+    send({ type: 'resolveIdentity', id: p.id, paneKey: l.paneKey, prefix: found.prefix, sessionName: found.sessionName || null });
   }
   if (found.sessionName) l.sessionName = found.sessionName;
   head(p);
