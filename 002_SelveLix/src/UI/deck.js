@@ -197,6 +197,8 @@ function start(p) {
   p.live = false;
   byId.set(p.id, p);
   head(p, 'Starting');
+  // An untouched chat known only by a cut id has no thread to resume yet: it starts afresh.
+  if (p.leaf.untouchedChat && !p.leaf.sessionId) delete p.leaf.sessionPrefix;
   send({ ...p.leaf, type: 'start', id: p.id, cols: p.term.cols, rows: p.term.rows });
 }
 
