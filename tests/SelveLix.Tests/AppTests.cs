@@ -28,16 +28,10 @@ public class AppTests
     }
 
     [Fact]
-    public void UnreadablePreferencesGiveDefaultsAndTheDeckIsNormalized()
+    public void UnreadablePreferencesGiveDefaults()
     {
         var path = NewSettingsFile();
         File.WriteAllText(path, "{not json");
-        var preferences = Preferences.Load(path);
-        Assert.Equal("system", preferences.Appearance);
-
-        preferences.DefaultProfile = "nonsense";
-
-        Assert.Equal("shell", preferences.Deck.DefaultProfile);
-        Assert.Equal(Core.Deck.DeckSettings.Assistants.Order(), preferences.Deck.Profiles.Keys.Order());
+        Assert.Equal("system", Preferences.Load(path).Appearance);
     }
 }

@@ -77,7 +77,7 @@ public sealed class Updater
         var result = await Check();
         if (result.Status == UpdateStatus.Available) UpdateWindow.ShowSingle(result.Feed!, false);
         else if (result.Status == UpdateStatus.UpToDate)
-            await MessageDialog.Show(string.Format(Strings.Update_UpToDateText, AppInfo.DisplayVersion, AppInfo.DisplayVersion),
+            await MessageDialog.Show(string.Format(Strings.Update_UpToDateText, AppInfo.DisplayVersion, result.Feed!.Version),
                 Strings.Update_UpToDateTitle, MessageBoxButton.OK, MessageBoxImage.Information);
         else
             await MessageDialog.Show(ErrorText(result), Strings.Update_CheckFailedTitle, MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -1,6 +1,5 @@
 using System;
-using System.IO;
-using System.Linq;
+using SelveLix.Core.Deck;
 
 namespace SelveLix.Platform
 {
@@ -11,12 +10,7 @@ namespace SelveLix.Platform
             !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WAYLAND_DISPLAY")) ||
             string.Equals(Environment.GetEnvironmentVariable("XDG_SESSION_TYPE"), "wayland", StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>The first executable of that name on PATH, or null.</summary>
-        public static string FindProgram(string name) =>
-            (Environment.GetEnvironmentVariable("PATH") ?? "")
-                .Split(':', StringSplitOptions.RemoveEmptyEntries)
-                .Select(folder => Path.Combine(folder, name))
-                .FirstOrDefault(path => File.Exists(path) &&
-                    (File.GetUnixFileMode(path) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0);
+        /// <summary>The first executable of that name on the search path the panes get, or null.</summary>
+        public static string FindProgram(string name) => ShellEnvironment.Find(name);
     }
 }

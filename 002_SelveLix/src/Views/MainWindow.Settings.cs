@@ -28,7 +28,7 @@ partial class MainWindow
                     break;
                 case "terminalTheme":
                     var theme = value.GetString();
-                    preferences.TerminalTheme = SettingsPanel.Themes.Any(t => t.Value == theme)
+                    preferences.TerminalTheme = DeckSettings.IsTheme(theme)
                         ? theme! : throw new ArgumentException(null, nameof(value));
                     break;
                 case "defaultDirectory":

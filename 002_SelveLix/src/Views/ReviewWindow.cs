@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Automation;
@@ -11,8 +10,6 @@ using SelveLix.Core.Reviews;
 using SelveLix.Foundation;
 using SelveLix.Resources;
 using K = BelsaRel.SettingsKit;
-
-[assembly: InternalsVisibleTo("SelveLix.Tests")]
 
 namespace SelveLix.Views;
 
@@ -168,8 +165,8 @@ public sealed class ReviewWindow : Window
         var page = new StackPanel { Margin = new Thickness(24), Spacing = 8 };
         page.Children.Add(new TextBlock { Text = Strings.Review_ThanksTitle, FontSize = 20, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
         page.Children.Add(new TextBlock { Text = Strings.Review_ThanksText, TextWrapping = TextWrapping.Wrap });
-        var close = new Button { Content = Strings.Dialog_OK, HorizontalAlignment = HorizontalAlignment.Right };
-        close.Click += (_, _) => Close();
+        var close = Ui.Button(Strings.Dialog_OK, Close);
+        close.HorizontalAlignment = HorizontalAlignment.Right;
         page.Children.Add(close);
         Content = page;
     }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using SelveLix.Foundation;
+using K = BelsaRel.SettingsKit;
 
 namespace SelveLix.Views;
 
@@ -80,21 +81,10 @@ internal static class Ui
         return row;
     }
 
-    public static Button Button(string text, Action action)
-    {
-        var button = new Button { Content = text };
-        button.Click += (_, _) => action();
-        return button;
-    }
+    public static Button Button(string text, Action action) => K.SettingsUi.Button(text, action);
 
     /// <summary>A row of buttons; null entries are left out.</summary>
-    public static StackPanel Buttons(params Control[] buttons)
-    {
-        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        foreach (var button in buttons)
-            if (button != null) panel.Children.Add(button);
-        return panel;
-    }
+    public static StackPanel Buttons(params Control[] buttons) => K.SettingsUi.Buttons([.. buttons.Where(b => b != null)]);
 
     /// <summary>A flat button showing one icon, named for screen readers and in its tooltip.</summary>
     public static Button GlyphButton(string glyph, string title, Action action)

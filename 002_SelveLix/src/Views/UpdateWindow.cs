@@ -68,12 +68,7 @@ public sealed class UpdateWindow : Window
     void Buttons(params (string Text, Action Click)[] buttons)
     {
         _buttons.Children.Clear();
-        foreach (var (text, click) in buttons)
-        {
-            var button = new Button { Content = text };
-            button.Click += (_, _) => click();
-            _buttons.Children.Add(button);
-        }
+        foreach (var (text, click) in buttons) _buttons.Children.Add(Ui.Button(text, click));
         _buttons.Children[^1].Classes.Add("accent");
     }
 

@@ -10,7 +10,6 @@ public sealed class InstallCounter(
     IInstallCountTransport transport, Func<InstallCountRequest> request, Func<bool> valueCounts,
     Func<string?> getCountDay, Action<string> putCountDay) : IDisposable
 {
-    private static readonly JsonSerializerOptions s_json = new(JsonSerializerDefaults.Web);
     private readonly CancellationTokenSource _stop = new();
     private Timer? _timer;
     private int _busy;
@@ -39,7 +38,7 @@ public sealed class InstallCounter(
             var today = request();
             if (today.Day == _counted || today.Day == getCountDay()) return;
             int status = await transport.PostJsonAsync(new Uri(InstallationId.ServiceAddress, "install-count"),
-                JsonSerializer.Serialize(today, s_json), _stop.Token);
+                JsonSerializer.Serialize(today, JsonSerializerOptions.Web), _stop.Token);
             if (status is < 200 or > 299) return;
             _counted = today.Day;
             putCountDay(today.Day);
