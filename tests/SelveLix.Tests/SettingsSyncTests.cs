@@ -90,6 +90,10 @@ public sealed class SettingsSyncTests : IDisposable
         Assert.Equal(SyncStatusKind.Invalid, engine.Status);
         Assert.Equal(json, File.ReadAllText(FileIn(Shared)));
         Assert.False(applied.IsSet);
+        // A folder chosen after it starts without the old problem.
+        engine.StopSyncing();
+        engine.Choose(Directory.CreateDirectory(Path.Combine(_root, "empty")).FullName, FolderAnswer.UseThisComputersSettings);
+        Assert.Equal(SyncStatusKind.Synced, engine.Status);
     }
 
     [Fact]

@@ -47,9 +47,12 @@ internal sealed class SettingsPanel
 		// The handler is added on open and removed on close, so the static event does not keep
 		// this panel alive or refresh a closed window.
 		ReviewWindow.SentChanged += ReviewChanged;
+		// Values applied from the sync folder show at once.
+		AppSettingsSync.Engine!.Applied += Refresh;
 		window.Closed += (_, _) =>
 		{
 			ReviewWindow.SentChanged -= ReviewChanged;
+			AppSettingsSync.Engine!.Applied -= Refresh;
 			// Clearing these makes IsOpen false and turns Refresh into a no-op until the next
 			// Open.
 			Window = null;

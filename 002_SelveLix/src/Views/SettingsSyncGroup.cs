@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using BelsaRel.SettingsSync;
 using SelveLix.Foundation;
 using S = SelveLix.Resources.Strings;
@@ -40,15 +41,22 @@ internal static class SettingsSyncGroup
 			refresh();
 		}
 		var stop = K.SettingsUi.Button(SyncTexts.Stop, () => { engine.StopSyncing(); refresh(); }, enabled: folder != null);
-		var status = K.SettingsUi.Note(SyncTexts.Status(engine.Status, engine.Problem),
-			engine.Status == SyncStatusKind.Invalid ? K.SettingsTone.Danger : K.SettingsTone.Muted);
+		var shown = (engine.Status, engine.Problem);
+		var status = K.SettingsUi.Note(SyncTexts.Status(shown.Status, shown.Problem),
+			shown.Status == SyncStatusKind.Invalid ? K.SettingsTone.Danger : K.SettingsTone.Muted);
 		status.Margin = new Thickness(14, 0, 14, 10);
-		return K.SettingsUi.Group(SyncTexts.Title,
+		var group = K.SettingsUi.Group(SyncTexts.Title,
 		[
 			K.SettingsUi.Row(SyncTexts.Description, null, K.SettingsUi.Buttons(K.SettingsUi.Button(S.SettingsSync_Choose, Choose), stop),
 				folder != null ? new PathTextBlock { Path = folder } : null),
 			status,
 			question,
 		]);
+		// While shown, a new status (the folder went away, the file turned invalid) rebuilds the page.
+		var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+		timer.Tick += (_, _) => { if ((engine.Status, engine.Problem) != shown) refresh(); };
+		group.AttachedToVisualTree += (_, _) => timer.Start();
+		group.DetachedFromVisualTree += (_, _) => timer.Stop();
+		return group;
 	}
 }

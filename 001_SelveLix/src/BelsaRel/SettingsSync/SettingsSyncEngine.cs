@@ -79,6 +79,7 @@ public sealed class SettingsSyncEngine : IDisposable
             File.WriteAllText(_remembered, folder);
             Folder = folder;
             _seen = null;
+            Problem = SyncFileProblem.None;
             _local = Snapshot();
             Check(answer == FolderAnswer.UseThisComputersSettings);
         }
