@@ -210,8 +210,9 @@ function notice(p, text, ...buttons) {
 function copy(p) {
   const text = p.term && p.term.getSelection();
   if (text) send({ type: 'copy', text });
+  p.term?.focus();
 }
-function paste(p) { if (p.live) send({ type: 'paste', id: p.id }); }
+function paste(p) { if (p.live) send({ type: 'paste', id: p.id }); p.term?.focus(); }
 
 /** A Codex title names its thread: a full id is its identity, a cut one is resolved by the host. */
 function codexTitle(p, title) {
