@@ -1,6 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
+using SelveLix.Core.Updates;
 
 namespace SelveLix.Platform
 {
@@ -13,30 +11,10 @@ namespace SelveLix.Platform
         /// </summary>
         public static string Describe()
         {
-            var values = Read();
+            var values = SystemPackage.ReadOsRelease();
             if (values.GetValueOrDefault("PRETTY_NAME") is { Length: > 0 } pretty) return pretty;
             var name = values.GetValueOrDefault("NAME") is { Length: > 0 } n ? n : "Linux";
             return values.GetValueOrDefault("VERSION_ID") is { Length: > 0 } version ? name + " " + version : name;
-        }
-
-        internal static Dictionary<string, string> Read()
-        {
-            var values = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (var path in new[] { "/etc/os-release", "/usr/lib/os-release" })
-            {
-                try
-                {
-                    foreach (var line in File.ReadAllLines(path))
-                    {
-                        int equals = line.IndexOf('=');
-                        if (equals <= 0 || line.StartsWith('#')) continue;
-                        values[line[..equals].Trim()] = line[(equals + 1)..].Trim().Trim('"', '\'');
-                    }
-                    return values;
-                }
-                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-            }
-            return values;
         }
     }
 }

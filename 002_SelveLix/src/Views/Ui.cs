@@ -58,28 +58,7 @@ internal static class Ui
     }
 
     /// <summary>A title with an optional detail below it, a control on the right and an extra line under both.</summary>
-    public static Control Row(string title, string detail = null, Control control = null, Control extra = null)
-    {
-        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap });
-        if (!string.IsNullOrEmpty(detail)) text.Children.Add(Secondary(detail, top: 2));
-        var row = new DockPanel { Margin = new Thickness(14, 10) };
-        if (control != null)
-        {
-            control.VerticalAlignment = VerticalAlignment.Center;
-            control.Margin = new Thickness(12, 0, 0, 0);
-            DockPanel.SetDock(control, Dock.Right);
-            row.Children.Add(control);
-        }
-        if (extra != null)
-        {
-            extra.Margin = new Thickness(0, 6, 0, 0);
-            DockPanel.SetDock(extra, Dock.Bottom);
-            row.Children.Add(extra);
-        }
-        row.Children.Add(text);
-        return row;
-    }
+    public static Control Row(string title, string detail = null, Control control = null, Control extra = null) => K.SettingsUi.Row(title, detail, control, extra);
 
     public static Button Button(string text, Action action) => K.SettingsUi.Button(text, action);
 
@@ -129,12 +108,7 @@ internal static class Ui
         return block;
     }
 
-    public static Control Footer(string text)
-    {
-        var footer = Secondary(text);
-        footer.FontSize = 12;
-        return footer;
-    }
+    public static Control Footer(string text) => K.SettingsUi.Note(text, K.SettingsTone.Muted);
 
     /// <summary>A drop-down of labelled values; picking one hands its value to chosen.</summary>
     public static ComboBox Choice(IEnumerable<(string Label, string Value)> items, string current, Action<string> chosen, double width)

@@ -6,12 +6,31 @@ namespace SelveLix.Core.Updates;
 /// </summary>
 public static class SystemPackage
 {
-    /// <summary>The format named by os-release text: ID first, then each ID_LIKE entry; null when none is known.</summary>
-    public static PackageFormat? Detect(string osRelease)
+    /// <summary>The KEY=value pairs of os-release text, quotes taken off.</summary>
+    public static Dictionary<string, string> ParseOsRelease(string text)
     {
-        string Value(string key) => osRelease.Split('\n').Select(l => l.Trim())
-            .FirstOrDefault(l => l.StartsWith(key + "=", StringComparison.Ordinal))?[(key.Length + 1)..].Trim('"', '\'') ?? "";
-        foreach (var id in (Value("ID") + " " + Value("ID_LIKE")).ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        var values = new Dictionary<string, string>();
+        foreach (var line in text.Split('\n'))
+        {
+            int equals = line.IndexOf('=');
+            if (equals > 0 && !line.StartsWith('#')) values[line[..equals].Trim()] = line[(equals + 1)..].Trim().Trim('"', '\'');
+        }
+        return values;
+    }
+
+    /// <summary>This system's /etc/os-release (or /usr/lib/os-release); empty when neither can be read.</summary>
+    public static Dictionary<string, string> ReadOsRelease()
+    {
+        foreach (var path in new[] { "/etc/os-release", "/usr/lib/os-release" })
+            try { return ParseOsRelease(File.ReadAllText(path)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        return [];
+    }
+
+    /// <summary>The format named by os-release values: ID first, then each ID_LIKE entry; null when none is known.</summary>
+    public static PackageFormat? Detect(IReadOnlyDictionary<string, string> osRelease)
+    {
+        foreach (var id in (osRelease.GetValueOrDefault("ID") + " " + osRelease.GetValueOrDefault("ID_LIKE")).ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             if (id is "debian" or "ubuntu") return PackageFormat.Deb;
             if (id is "fedora" or "rhel" or "centos") return PackageFormat.RpmFedora;
@@ -21,13 +40,8 @@ public static class SystemPackage
         return null;
     }
 
-    /// <summary>This system's format, read from /etc/os-release (or /usr/lib/os-release).</summary>
-    public static PackageFormat? Current()
-    {
-        foreach (var path in new[] { "/etc/os-release", "/usr/lib/os-release" })
-            if (File.Exists(path)) return Detect(File.ReadAllText(path));
-        return null;
-    }
+    /// <summary>This system's format.</summary>
+    public static PackageFormat? Current() => Detect(ReadOsRelease());
 
     /// <summary>The package tool's command for the file; through pkexec unless already root.</summary>
     public static (string Program, string[] Arguments) InstallCommand(PackageFormat format, string file, bool root)
