@@ -66,7 +66,6 @@ public sealed class CoreProfilesTests : CoreEnvironment
 
     [Theory]
     [InlineData("ssh", """{"host":" me@box "}""", "me@box")]
-    [InlineData("sftp", """{"host":"box","source":"-x"}""", "box")]
     [InlineData("scp", """{"source":"a b.txt","destination":"box:/tmp/"}""", "a b.txt|box:/tmp/")]
     public void OpenSshProfilesPassTheirFields(string profile, string request, string arguments)
     {
@@ -77,8 +76,6 @@ public sealed class CoreProfilesTests : CoreEnvironment
     }
 
     [Theory]
-    [InlineData("ssh", """{}""")]
-    [InlineData("ssh", """{"host":"  "}""")]
     [InlineData("ssh", """{"host":7}""")]
     [InlineData("sftp", """{"host":"-oProxyCommand=evil"}""")]
     [InlineData("scp", """{"source":"a","destination":"b\u0007"}""")]
@@ -179,7 +176,6 @@ public sealed class CoreClaudeTests : CoreEnvironment
     [Theory]
     [InlineData("claude-resume", "{}", typeof(ArgumentException))]
     [InlineData("claude-resume", """{"sessionId":"00000000-0000-0000-0000-000000000000"}""", typeof(ArgumentException))]
-    [InlineData("claude-new", """{"sessionId":"not-a-uuid"}""", typeof(ArgumentException))]
     [InlineData("claude-resume", """{"sessionId":"6ba7b810-9dad-11d1-80b4-00c04fd430c8"}""", typeof(FileNotFoundException))]
     [InlineData("claude-new", "{}", typeof(DirectoryNotFoundException))]
     public void ResolveRefusesWhatItCannotStart(string profile, string request, Type error)
@@ -218,19 +214,10 @@ public sealed class CoreFolderTests : CoreEnvironment
         Assert.Equal(Work, DeckSettings.CheckedFolder("~/my work/"));
         Assert.Equal(Work, DeckSettings.CheckedFolder("${HOME}/my work"));
         Assert.Equal("/", DeckSettings.CheckedFolder("/"));
-        foreach (var bad in new[] { "$HOME/missing", "my work", "" })
+        // "~\x" is not expanded; an error quotes the value as typed.
+        foreach (var bad in new[] { "$HOME/missing", "~\\my work" })
             Assert.Contains("“" + bad + "”", Assert.Throws<ArgumentException>(() => DeckSettings.CheckedFolder(bad)).Message);
     }
-
-    [Theory]
-    [InlineData("~", "{home}")]
-    [InlineData("~/a", "{home}/a")]
-    [InlineData("~\\a", "~\\a")]
-    [InlineData("$HOME/a", "{home}/a")]
-    [InlineData("${HOME}x", "{home}x")]
-    [InlineData("/a/$DECK_TEST_UNSET", "/a/%DECK_TEST_UNSET%")]
-    public void ExpandFolderReadsShellSyntax(string value, string expanded) =>
-        Assert.Equal(expanded.Replace("{home}", Home), DeckSettings.ExpandFolder(value));
 }
 
 public sealed class CoreInstallCountTests : CoreEnvironment

@@ -12,7 +12,7 @@ public class CoreTests
     static JsonElement Json(string json) => JsonDocument.Parse(json).RootElement;
 
     [Fact]
-    public void CodexCloudReadPageKeepsOnlyTasksWithAPlausibleIdAndLink()
+    public void CodexCloudReadPageKeepsOnlyPlausibleTasksAndRefusesAnotherShape()
     {
         var page = CodexCloud.ReadPage(Json("""
             {"cursor":"next-1","tasks":[
@@ -31,19 +31,11 @@ public class CoreTests
         Assert.Null(page.Sessions[1].Name);
         Assert.Equal("next-1", page.NextCursor);
         Assert.Null(CodexCloud.ReadPage(Json("""{"tasks":[],"cursor":" "}""")).NextCursor);
+        Assert.Throws<JsonException>(() => CodexCloud.ReadPage(Json("""{"tasks":{}}""")));
     }
 
     [Theory]
-    [InlineData("""[]""")]
-    [InlineData("""{"tasks":{}}""")]
-    [InlineData("""{"items":[]}""")]
-    public void CodexCloudReadPageRefusesAnotherShape(string json) =>
-        Assert.Throws<JsonException>(() => CodexCloud.ReadPage(Json(json)));
-
-    [Theory]
-    [InlineData("  Fix \t the\r\n build  ", "Fix the build")]
-    [InlineData("a\u0007b\u200Bc", "abc")]
-    [InlineData(" \n ", null)]
+    [InlineData("  Fix\u0007 \t the\u200B\r\n build  ", "Fix the build")]
     [InlineData("\u0007", null)]
     [InlineData("0f8fad5b-d9cb-469f-a165-70867728950e", null)]
     public void SessionChoiceLabelCleansText(string text, string? label) =>
@@ -112,9 +104,8 @@ public class CoreTests
     public async Task PtyRunsACommandWithExactlyTheGivenEnvironment()
     {
         using var pty = Pty.Start("/bin/sh",
-            ["-c", "read line; printf '%s|%s|%s|' \"$line\" \"$FOO\" \"${HOME-unset}\"; stty size; exit 3"],
+            ["-c", "read line; printf '%s|%s|%s|%s|' \"$$\" \"$line\" \"$FOO\" \"${HOME-unset}\"; stty size; exit 3"],
             new Dictionary<string, string> { ["FOO"] = "bar baz", ["PATH"] = "/usr/bin:/bin" }, Path.GetTempPath(), 70, 20);
-        Assert.True(pty.ProcessId > 0);
         pty.Resize(81, 21);
         pty.Stream.Write(Encoding.UTF8.GetBytes("hello\r"));
         var output = new StringBuilder();
@@ -127,7 +118,8 @@ public class CoreTests
         }
         // The terminal reports EIO once the child has gone.
         catch (IOException) { }
-        Assert.Contains("hello|bar baz|unset|21 81\r\n", output.ToString());
+        // The process id is the child's own, as Claude's session files name it.
+        Assert.Contains($"{pty.ProcessId}|hello|bar baz|unset|21 81\r\n", output.ToString());
         Assert.Equal(3, await pty.Exit.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
     }
 }

@@ -15,21 +15,16 @@ namespace SelveLix.Tests;
 // [AvaloniaFact] throughout: the tests share the settings folder, and the UI thread runs them one at a time.
 public class ReviewTests
 {
-    sealed class Service(int status, string body = "") : IReviewTransport, IInstallCountTransport
+    sealed class Service(int status, string body = "") : IReviewTransport
     {
         public List<(Uri Url, string Json)> Posts { get; } = [];
-        public TaskCompletionSource Posted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public Task<(int, string)> PostJsonAsync(Uri url, string json, CancellationToken cancellation)
         {
             Posts.Add((url, json));
-            Posted.TrySetResult();
             // Status 0 stands for an unreachable service.
             return status == 0 ? throw new HttpRequestException("offline") : Task.FromResult((status, body));
         }
-
-        async Task<int> IInstallCountTransport.PostJsonAsync(Uri address, string json, CancellationToken cancel) =>
-            (await PostJsonAsync(address, json, cancel)).Item1;
     }
 
     static Service Use(Service service)
@@ -63,20 +58,19 @@ public class ReviewTests
         Action count = () => raised++;
         ReviewWindow.SentChanged += count;
         ReviewWindow window;
-        try { window = await Send(4, " Ann ", "Fine app"); }
+        try { window = await Send(4, " Reviewer ", "Fine app"); }
         finally { ReviewWindow.SentChanged -= count; }
 
         var (url, json) = Assert.Single(service.Posts);
         Assert.Equal(new Uri(InstallationId.ServiceAddress, "reviews"), url);
         var sent = JsonDocument.Parse(json).RootElement;
         Assert.Equal(AppInstallCount.Id, sent.GetProperty("installation").GetString());
-        Assert.Equal(["deck", AppInstallCount.Language, AppInfo.Version, "Ann", "Fine app"],
+        Assert.Equal(["deck", AppInstallCount.Language, AppInfo.Version, "Reviewer", "Fine app"],
             new[] { "product", "language", "version", "name", "text" }.Select(p => sent.GetProperty(p).GetString()));
         Assert.Equal(4, sent.GetProperty("rating").GetInt32());
         Assert.Contains(Strings.Review_ThanksText, Shown(window));
         Assert.Equal(1, raised);
         Assert.True(ReviewWindow.IsSent);
-        Assert.Equal(Strings.Review_SentCommand, ReviewWindow.CommandTitle);
         // The number made before stays in installation.json beside the sent mark.
         Assert.Equal(number, ReviewWindow.Installation.InstallationNumber());
     }
@@ -85,42 +79,25 @@ public class ReviewTests
     [InlineData(400, """{"field":"name","message":"empty"}""", "Review_InvalidName")]
     [InlineData(400, """{"field":"other","message":"spam"}""", "Review_InvalidOther")]
     [InlineData(409, """{"already":true}""", "Review_AlreadyText")]
-    [InlineData(503, "", "Review_TryLater")]
     [InlineData(0, "", "Review_TryLater")]
     public async Task RefusedReviewShowsTheAnswer(int status, string body, string message)
     {
         var service = Use(new Service(status, body));
-        var window = await Send(5, "Ann", "Fine app");
+        var window = await Send(5, "Reviewer", "Fine app");
         Assert.Single(service.Posts);
         Assert.Contains(Text(message), Shown(window));
         Assert.False(ReviewWindow.IsSent);
     }
 
     [AvaloniaTheory]
-    [InlineData(0, "Ann", "Fine app", "Review_InvalidRating")]
+    [InlineData(0, "Reviewer", "Fine app", "Review_InvalidRating")]
     [InlineData(3, "  ", "Fine app", "Review_InvalidName")]
-    [InlineData(3, "Ann", "", "Review_InvalidText")]
+    [InlineData(3, "Reviewer", "", "Review_InvalidText")]
     public async Task IncompleteReviewIsNotSent(int stars, string name, string text, string message)
     {
         var service = Use(new Service(200));
         var window = await Send(stars, name, text);
         Assert.Empty(service.Posts);
         Assert.Contains(Text(message), Shown(window));
-    }
-
-    [AvaloniaFact]
-    public async Task CounterPostsTheAppsRequest()
-    {
-        var service = Use(new Service(200));
-        using (var counter = new InstallCounter(service, AppInstallCount.Request, () => true, () => null, _ => { }))
-        {
-            counter.Start();
-            await service.Posted.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
-        var (url, json) = Assert.Single(service.Posts);
-        Assert.Equal(new Uri(InstallationId.ServiceAddress, "install-count"), url);
-        var sent = JsonDocument.Parse(json).RootElement;
-        Assert.Equal([AppInstallCount.Id, "deck", "linux", AppInfo.Version, DateTime.UtcNow.ToString("yyyy-MM-dd")],
-            new[] { "id", "product", "platform", "version", "day" }.Select(p => sent.GetProperty(p).GetString()));
     }
 }

@@ -1,20 +1,12 @@
-using System.ComponentModel;
 using System.Text.Json.Nodes;
 using BelsaRel.SettingsSync;
+using SelveLix.Foundation;
 using Xunit;
 
 namespace SelveLix.Tests;
 
 public sealed class SettingsSyncTests : IDisposable
 {
-    private sealed class Prefs : INotifyPropertyChanged
-    {
-        public event PropertyChangedEventHandler? PropertyChanged;
-        public string Theme { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Theme))); } } = "default";
-        public bool Updates { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Updates))); } } = true;
-        public string? Language { get; set { field = value; PropertyChanged?.Invoke(this, new(nameof(Language))); } } = "de";
-    }
-
     private readonly string _root = Directory.CreateTempSubdirectory("sync-test").FullName;
     private readonly List<SettingsSyncEngine> _engines = [];
     private string Shared => Path.Combine(_root, "shared");
@@ -26,15 +18,13 @@ public sealed class SettingsSyncTests : IDisposable
         Directory.Delete(_root, true);
     }
 
-    /// An engine with its own settings folder, synchronous post, and a signal for Applied.
-    private (SettingsSyncEngine Engine, ManualResetEventSlim Applied) Engine(Prefs p, string name, string version = "1.2.0")
+    /// The preferences of one computer, kept in its own settings folder.
+    private Preferences Prefs(string name) => Preferences.Load(Path.Combine(_root, name, Preferences.FileName));
+
+    /// The app's engine over those preferences, with synchronous post and a signal for Applied.
+    private (SettingsSyncEngine Engine, ManualResetEventSlim Applied) Engine(Preferences p, string name)
     {
-        var engine = new SettingsSyncEngine("deck", version, Path.Combine(_root, name), [
-            SyncSetting.String("terminal.theme", "Theme", () => p.Theme,
-                v => p.Theme = v is "default" or "deck" ? v : throw new ArgumentException(null, nameof(v))),
-            SyncSetting.Bool("updates.check_automatically", "Updates", () => p.Updates, v => p.Updates = v),
-            SyncSetting.String("general.language", "Language", () => p.Language, v => p.Language = v, "system", SyncScope.System),
-        ], a => a());
+        var engine = new SettingsSyncEngine(AppSettingsSync.AppId, "1.2.0", Path.Combine(_root, name), AppSettingsSync.Settings(p), a => a());
         var applied = new ManualResetEventSlim();
         engine.Attach(p);
         engine.Applied += applied.Set;
@@ -54,7 +44,8 @@ public sealed class SettingsSyncTests : IDisposable
     [Fact]
     public void ChangeOnOneComputerReachesTheOther()
     {
-        Prefs a = new() { Language = null }, b = new();
+        Preferences a = Prefs("a"), b = Prefs("b");
+        b.Language = "de";
         var (one, _) = Engine(a, "a");
         var (two, applied) = Engine(b, "b");
         Directory.CreateDirectory(Shared);
@@ -65,13 +56,13 @@ public sealed class SettingsSyncTests : IDisposable
         Assert.Equal("system", JsonNode.Parse(File.ReadAllText(FileIn(Shared)))!["system"]!["general.language"]!.GetValue<string>());
         Assert.Null(b.Language);
         applied.Reset();
-        a.Theme = "deck";
+        a.TerminalTheme = "deck";
         Assert.True(applied.Wait(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
-        Assert.Equal("deck", b.Theme);
+        Assert.Equal("deck", b.TerminalTheme);
         Assert.Equal(SyncStatusKind.Synced, two.Status);
         // The chosen folder is remembered under the settings folder.
         two.Dispose();
-        Assert.Equal(Shared, Engine(new(), "b").Engine.Folder);
+        Assert.Equal(Shared, Engine(Prefs("b"), "b").Engine.Folder);
     }
 
     [Theory]
@@ -82,7 +73,7 @@ public sealed class SettingsSyncTests : IDisposable
     public void InvalidFileIsReportedAndLeftUntouched(string json, SyncFileProblem problem)
     {
         WriteShared(json);
-        var p = new Prefs();
+        var p = Prefs("a");
         var (engine, applied) = Engine(p, "a");
         engine.Choose(Shared, FolderAnswer.UseThisComputersSettings);
         Assert.Equal((SyncStatusKind.Invalid, problem), (engine.Status, engine.Problem));
@@ -99,13 +90,13 @@ public sealed class SettingsSyncTests : IDisposable
     [Fact]
     public void MissingFolderWaitsAndIsPickedUpWhenItReturns()
     {
-        var p = new Prefs();
+        var p = Prefs("a");
         var (engine, applied) = Engine(p, "a");
         engine.Choose(Shared, FolderAnswer.UseFolderSettings);
         Assert.Equal(SyncStatusKind.Waiting, engine.Status);
         WriteShared("{\"app\":\"deck\",\"version\":\"1.2\",\"shared\":{\"terminal.theme\":\"deck\"}}");
         Assert.True(applied.Wait(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
-        Assert.Equal("deck", p.Theme);
+        Assert.Equal("deck", p.TerminalTheme);
         Assert.Equal(SyncStatusKind.Synced, engine.Status);
     }
 
@@ -113,11 +104,11 @@ public sealed class SettingsSyncTests : IDisposable
     public void RejectedValueIsSkipped()
     {
         WriteShared("{\"app\":\"deck\",\"version\":\"1.0\",\"shared\":{\"terminal.theme\":\"neon\",\"updates.check_automatically\":false}}");
-        var p = new Prefs();
+        var p = Prefs("a");
         var (engine, applied) = Engine(p, "a");
         engine.Choose(Shared, FolderAnswer.UseFolderSettings);
         Assert.True(applied.IsSet);
-        Assert.Equal(("default", false), (p.Theme, p.Updates));
+        Assert.Equal(("default", false), (p.TerminalTheme, p.CheckForUpdates));
     }
 
     [Theory]
@@ -127,11 +118,11 @@ public sealed class SettingsSyncTests : IDisposable
     public void FolderAnswerDecidesWhichSettingsWin(FolderAnswer answer, string here, string there)
     {
         WriteShared("{\"app\":\"deck\",\"version\":\"1.2\",\"shared\":{\"terminal.theme\":\"deck\"}}");
-        var p = new Prefs();
+        var p = Prefs("a");
         var (engine, _) = Engine(p, "a");
         Assert.True(engine.HoldsSettings(Shared));
         engine.Choose(Shared, answer);
-        Assert.Equal(here, p.Theme);
+        Assert.Equal(here, p.TerminalTheme);
         Assert.Equal(there, JsonNode.Parse(File.ReadAllText(FileIn(Shared)))!["shared"]!["terminal.theme"]!.GetValue<string>());
         Assert.Equal(answer == FolderAnswer.Neither ? null : Shared, engine.Folder);
     }

@@ -1,16 +1,13 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(SelveLix.Tests.TestApp))]
 
 namespace SelveLix.Tests;
 
-/// <summary>The application [AvaloniaFact] tests run in: the Fluent theme on the headless platform.</summary>
-public sealed class TestApp : Application
+/// <summary>[AvaloniaFact] tests run in the program's own App on the headless platform.</summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

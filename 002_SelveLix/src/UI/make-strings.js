@@ -18,9 +18,6 @@ function readStrings(folder) {
   return table;
 }
 
-if (require.main === module) {
-  const [folder, out] = process.argv.slice(2);
-  fs.mkdirSync(path.dirname(out), { recursive: true });
-  fs.writeFileSync(out, `window.deckStrings = ${JSON.stringify(readStrings(folder))};\n`);
-}
-module.exports = { readStrings };
+const [folder, out] = process.argv.slice(2);
+fs.mkdirSync(path.dirname(out), { recursive: true });
+fs.writeFileSync(out, `window.deckStrings = ${JSON.stringify(readStrings(folder))};\n`);
