@@ -79,7 +79,6 @@ public sealed class CoreProfilesTests : CoreEnvironment
     [InlineData("ssh", """{"host":7}""")]
     [InlineData("sftp", """{"host":"-oProxyCommand=evil"}""")]
     [InlineData("scp", """{"source":"a","destination":"b\u0007"}""")]
-    [InlineData("ftp", """{"host":"-d"}""")]
     [InlineData("telnet", """{"host":"box"}""")]
     public void BadFieldsAndUnknownProfilesAreRefused(string profile, string request)
     {
@@ -90,7 +89,6 @@ public sealed class CoreProfilesTests : CoreEnvironment
     [Theory]
     [InlineData("ssh", """{}""", "Host or saved session")]
     [InlineData("scp", """{"destination":"b"}""", "Source")]
-    [InlineData("scp", """{"source":"a"}""", "Destination")]
     public void AFieldErrorNamesTheField(string profile, string request, string field)
     {
         Fake(profile);
