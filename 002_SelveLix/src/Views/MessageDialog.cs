@@ -37,17 +37,9 @@ public static class MessageDialog
             _ => [(MessageBoxResult.OK, Strings.Dialog_OK)],
         };
         var result = answers[^1].Item1;
-        var window = new Window
-        {
-            Title = title,
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            CanMinimize = false,
-            CanMaximize = false,
-            WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-        };
-        Ui.Prepare(window);
+        var window = new Window();
+        Ui.PrepareDialog(window, title, 420);
+        if (owner != null) window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var buttons = new List<Control>();
         foreach (var (answer, label) in answers)
         {

@@ -45,14 +45,7 @@ public sealed class ReviewWindow : Window
 
     internal ReviewWindow()
     {
-        Ui.Prepare(this);
-        Title = Strings.Review_WindowTitle;
-        SizeToContent = SizeToContent.Height;
-        Width = 460;
-        CanResize = false;
-        CanMinimize = false;
-        CanMaximize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Ui.PrepareDialog(this, Strings.Review_WindowTitle, 460);
         var stars = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         for (var i = 0; i < 5; i++)
         {

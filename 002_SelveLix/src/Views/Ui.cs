@@ -21,6 +21,17 @@ internal static class Ui
         window.Brush(Window.BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
     }
 
+    /// <summary>Prepares a dialog of fixed width whose height follows its content, centred on the screen.</summary>
+    public static void PrepareDialog(Window window, string title, double width)
+    {
+        Prepare(window);
+        window.Title = title;
+        window.SizeToContent = SizeToContent.Height;
+        window.Width = width;
+        window.CanResize = window.CanMinimize = window.CanMaximize = false;
+        window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+    }
+
     /// <summary>Shows the window, or brings it back from the taskbar and to the front.</summary>
     public static void Present(Window window)
     {

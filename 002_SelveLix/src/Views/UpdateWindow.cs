@@ -40,14 +40,7 @@ public sealed class UpdateWindow : Window
     UpdateWindow(UpdateFeed feed)
     {
         _feed = feed;
-        Ui.Prepare(this);
-        Title = Strings.Update_WindowTitle;
-        SizeToContent = SizeToContent.Height;
-        Width = 480;
-        CanResize = false;
-        CanMinimize = false;
-        CanMaximize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Ui.PrepareDialog(this, Strings.Update_WindowTitle, 480);
         _text.Text = string.Format(feed.Critical ? Strings.Update_CriticalText : Strings.Update_Text, feed.Version, AppInfo.DisplayVersion);
         _notes.Content = new SelectableTextBlock { Text = feed.Notes, TextWrapping = TextWrapping.Wrap };
         _notes.IsVisible = feed.Notes.Length > 0;
