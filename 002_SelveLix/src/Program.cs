@@ -84,11 +84,12 @@ static class Program
                 // Not fatal: the app works unshared.
                 Console.Error.WriteLine(failure.Message);
                 ownership = null;
+                hasBus = false;
             }
 
-            // Without ownership this process never opens a window. It forwards its command and
-            // exits, returning 1 only if sending fails.
-            if (ownership == null)
+            // When another process owns the name, this process never opens a window. It forwards
+            // its command and exits, returning 1 only if sending fails.
+            if (ownership == null && hasBus)
             {
                 try { Platform.SingleInstance.SendAsync(command).GetAwaiter().GetResult(); }
                 catch (Exception failure) { Console.Error.WriteLine(failure.Message); return 1; }

@@ -96,6 +96,29 @@ public class ProgramTests
         Assert.Equal((0, "settings Console"), (second.ExitCode, await forwarded.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken)));
     }
 
+    [Fact]
+    public async Task ALaunchRunsUnsharedWhenItCannotClaimTheName()
+    {
+        // A private bus whose policy refuses the app's name, so the claim fails with no other
+        // instance running: "--quit" then ends this launch alone instead of forwarding it.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var config = Path.Combine(folder, "bus.conf");
+        File.WriteAllText(config, $"""
+            <busconfig><type>session</type><listen>unix:dir={folder}</listen><policy context="default">
+            <allow send_destination="*"/><allow receive_sender="*"/><allow own="*"/><deny own="com.belsarel.SelveLix"/></policy></busconfig>
+            """);
+        using var bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--config-file", config, "--nofork", "--print-address"]) { RedirectStandardOutput = true })!;
+        try
+        {
+            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SelveLix"), ["--quit"]);
+            start.Environment["DBUS_SESSION_BUS_ADDRESS"] = await bus.StandardOutput.ReadLineAsync(TestContext.Current.CancellationToken);
+            using var launch = Process.Start(start)!;
+            await launch.WaitForExitAsync(TestContext.Current.CancellationToken);
+            Assert.Equal(0, launch.ExitCode);
+        }
+        finally { bus.Kill(); }
+    }
+
     [AvaloniaFact]
     public void AppearanceGivesTheThemeVariant()
     {

@@ -32,7 +32,7 @@ public static class LatinDefaultFont
 				name =>
 				{
 					// A match with another family name does not count as installed.
-					var f = SkiaSharp.SKFontManager.Default.MatchFamily(name);
+					using var f = SkiaSharp.SKFontManager.Default.MatchFamily(name);
 					return f != null && string.Equals(f.FamilyName, name, StringComparison.OrdinalIgnoreCase);
 				});
 		}

@@ -58,9 +58,9 @@ namespace SelveLix.Platform
                 byte[] data = await clipboard.TryGetValueAsync(
                     DataFormat.CreateBytesPlatformFormat(type));
                 // Removes NUL characters, so text that some sources end with a terminating zero
-                // does not carry it along.
+                // does not carry it along. The legacy STRING type is Latin-1.
                 return data == null ? null
-                    : System.Text.Encoding.UTF8.GetString(data).Replace("\0", "");
+                    : (type == "STRING" ? System.Text.Encoding.Latin1 : System.Text.Encoding.UTF8).GetString(data).Replace("\0", "");
             }
             catch (Exception e) // another app can fail while responding
             {

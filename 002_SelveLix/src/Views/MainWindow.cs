@@ -957,7 +957,8 @@ partial class MainWindow
         }
         finally
         {
-            _pendingStarts.Remove(id);
+            // A later start of the same id may have put its own token there.
+            if (_pendingStarts.GetValueOrDefault(id) == cancellation) _pendingStarts.Remove(id);
         }
     }
 
