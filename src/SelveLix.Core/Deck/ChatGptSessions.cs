@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using SelveLix.Core.Security;
 
 namespace SelveLix.Core.Deck;
 
@@ -12,11 +11,11 @@ public static class ChatGptSessions
 {
     public static LaunchCommand Codex(params string[] args)
     {
-        var roaming = ShellEnvironment.Find("codex", Path.Combine(
+        var executable = ShellEnvironment.Find("codex", Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "bin", "codex"));
-        return roaming is null
+        return executable is null
             ? throw new FileNotFoundException(L.T("Error_CodexMissing", "Install the OpenAI Codex CLI, or add codex to your PATH, to use the ChatGPT profiles."))
-            : new LaunchCommand(roaming, args);
+            : new LaunchCommand(executable, args);
     }
 
     public static LaunchCommand Resolve(string profile, JsonElement request, string directory, bool bypass)
@@ -56,7 +55,7 @@ public static class ChatGptSessions
         foreach (var (key, value) in ShellEnvironment.ForPane()) start.Environment[key] = value;
         using var proc = Process.Start(start)
             ?? throw new IOException(L.T("Error_CodexListStart", "The Codex session list could not start."));
-        // Empêche un CLI lent ou un pipe orphelin de bloquer l'ouverture du profil.
+        // Keeps a slow CLI or an orphaned pipe from blocking the profile's opening.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         linked.CancelAfter(TimeSpan.FromSeconds(25));
         // Stderr is drained and discarded so a full pipe cannot stall the child.

@@ -1,6 +1,4 @@
-using Microsoft.Win32;
-
 namespace SelveLix.Core.Deck;
 
-/// <summary>Session Claude visible dans l'interface interactive de ce Deck.</summary>
+/// <summary>A Claude session shown in this Deck's interactive interface.</summary>
 public sealed record ClaudeActivity(string Id, string Name, string Directory);

@@ -8,7 +8,7 @@ public static class CodexCloud
 {
     #region Reading
 
-    /// <summary>Run `codex.cmd cloud list` directly (never through a shell), therefore body text cannot inject anything.</summary>
+    /// <summary>Run `codex cloud list` directly (never through a shell), therefore body text cannot inject anything.</summary>
     public static async Task<CloudPage> ListAsync(string? cursor, CancellationToken cancel)
     {
         // One page holds at most 20 tasks. The cursor is joined to its option with "=" so it stays

@@ -59,12 +59,12 @@ public sealed record DeckSettings
                 "Choose an existing folder with its full path. SelveLix could not open “{0}”.", value));
         }
         // This is checked after expansion, but the error quotes the value as typed. Example:
-        // "C:\Work\" returns "C:\Work". A one-character result such as "/" is returned untouched.
+        // "/srv/work/" returns "/srv/work". A one-character result such as "/" is returned untouched.
         string full = Path.GetFullPath(expanded);
         return full.Length <= 1 ? full : Path.TrimEndingDirectorySeparator(full);
     }
 
-    /// <summary>Interactive shell syntax: `~`, `~/x`, `%VAR%` and WSL-style `$HOME`/`${HOME}` expanded here.</summary>
+    /// <summary>Interactive shell syntax: `~`, `~/x`, `%VAR%` and shell-style `$HOME`/`${HOME}` expanded here.</summary>
     public static string ExpandFolder(string value)
     {
         string text = value.Trim();

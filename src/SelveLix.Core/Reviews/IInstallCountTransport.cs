@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace SelveLix.Core.Reviews;
 
 /// <summary>Posts install-count JSON to an address.</summary>

@@ -7,7 +7,7 @@ namespace SelveLix.Core.Reviews;
 /// service accepted the post, so a failed day is tried again at the next hourly check.
 /// </summary>
 public sealed class InstallCounter(
-    IInstallCountTransport transport, Func<InstallCountRequest> request, Func<bool> valueCounts,
+    IInstallCountTransport transport, Func<InstallCountRequest> request, Func<bool> countingOn,
     Func<string?> getCountDay, Action<string> putCountDay) : IDisposable
 {
     private readonly CancellationTokenSource _stop = new();
@@ -34,7 +34,7 @@ public sealed class InstallCounter(
         if (_stop.IsCancellationRequested || Interlocked.Exchange(ref _busy, 1) == 1) return;
         try
         {
-            if (!valueCounts()) return;
+            if (!countingOn()) return;
             var today = request();
             if (today.Day == _counted || today.Day == getCountDay()) return;
             int status = await transport.PostJsonAsync(new Uri(InstallationId.ServiceAddress, "install-count"),

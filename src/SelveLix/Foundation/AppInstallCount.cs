@@ -65,7 +65,7 @@ namespace SelveLix.Foundation
             if (s_counter is not null || !CountsHere) return;
             s_counter = new Core.Reviews.InstallCounter(
                 Transport, Request,
-                valueCounts: () => Preferences.Shared.CountInstallation,
+                countingOn: () => Preferences.Shared.CountInstallation,
                 getCountDay: () => Preferences.Shared.InstallCountDay,
                 putCountDay: day => Dispatcher.UIThread.Post(
                     () => Preferences.Shared.InstallCountDay = day));
