@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using SelveLix.Platform;
-using SelveLix.Foundation;
 
 namespace SelveLix.Foundation
 {

@@ -26,7 +26,7 @@ public sealed class Updater
     Task<UpdateCheckResult>? _running;
     UpdateCheckResult? _last;
     TextBlock? _label;
-    Button? _check, _now;
+    Button? _checkNow, _updateNow;
 
     /// <summary>Null where this program does not update itself: BELSAREL_NO_UPDATE_CHECK set (not "0"), or UI testing.</summary>
     public static Updater? Shared
@@ -86,7 +86,7 @@ public sealed class Updater
     /// <summary>Writes the status into Settings' row label; Check now checks, Update now shows only with an update.</summary>
     public void AttachSettings(TextBlock label, Button check, Button now)
     {
-        (_label, _check, _now) = (label, check, now);
+        (_label, _checkNow, _updateNow) = (label, check, now);
         check.Click += (_, _) => _ = Check();
         now.Click += (_, _) => { if (Available is { } feed) UpdateWindow.ShowSingle(feed, true); };
         ShowStatus();
@@ -113,8 +113,8 @@ public sealed class Updater
     {
         if (_label == null) return;
         var checking = _running is { IsCompleted: false };
-        _check!.IsEnabled = !checking;
-        _now!.IsVisible = !checking && Available != null;
+        _checkNow!.IsEnabled = !checking;
+        _updateNow!.IsVisible = !checking && Available != null;
         if (checking) _label.Text = Strings.Update_Checking;
         else if (_last is { } result)
             _label.Text = result.Status switch

@@ -96,9 +96,9 @@ namespace SelveLix.Platform
         {
             // Null means there was nothing to restore, so the clipboard is left as it is.
             if (previous == null) return;
-            string wayland = Desktop.IsWayland
+            string wlCopy = Desktop.IsWayland
                 ? Desktop.FindProgram("wl-copy") : null;
-            bool done = wayland != null && await RunAsync(wayland,
+            bool done = wlCopy != null && await RunAsync(wlCopy,
                 ["--type", "text/plain;charset=utf-8"], previous) != null;
             // If wl-copy is missing, fails, or runs past the timeout, the text is set through
             // Avalonia. It is not marked as hidden, so the restored text is treated like normal

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using SkiaSharp;
 using System.Text.Json;
 using SelveLix.Core.Deck;
@@ -22,21 +21,21 @@ public static class Diagnose
         output.WriteLine("app id: com.belsarel.SelveLix");
         output.WriteLine("package: selvelix, update feed: deck-linux, product: deck");
         output.WriteLine($"executable: {AppInfo.ExecutablePath}");
-        var settingsPath = Path.Combine(AppInfo.UserSettingsFolder, "settings.json");
+        var settingsPath = Path.Combine(AppInfo.UserSettingsFolder, Preferences.FileName);
         output.WriteLine($"settings folder: {AppInfo.UserSettingsFolder} ({State(AppInfo.UserSettingsFolder)})");
         output.WriteLine($"settings.json: {FileState(settingsPath)}");
         var workspaces = Path.Combine(AppInfo.LocalDataFolder, "Workspaces", "layout.json");
         output.WriteLine($"workspaces: {FileState(workspaces)}");
         output.WriteLine($"cache folder: {AppInfo.CacheFolder} ({State(AppInfo.CacheFolder)})");
         output.WriteLine($"terminal page: {Path.Combine(AppContext.BaseDirectory, "UI", "index.html")} ({(File.Exists(Path.Combine(AppContext.BaseDirectory, "UI", "index.html")) ? "exists" : "missing")})");
-        var installation = InstallationId.FromMachineId("deck", InstallationId.ReadMachineId());
+        var installation = InstallationId.FromMachineId(AppInstallCount.Product, InstallationId.ReadMachineId());
         // Without a machine ID no installation value is printed, only a note.
         output.WriteLine(installation != null ? "installation: " + installation
             : "installation: no machine ID (installation.json's number stands in)");
         ShellEnvironment.Prepare();
         output.WriteLine($"login shell: {ShellEnvironment.LoginShell}");
-        foreach (var t in new[] { "bash", "claude", "codex", "ssh", "scp", "sftp", "ftp", "lftp" })
-            output.WriteLine($"{t}: {ShellEnvironment.Find(t) ?? "not found"}");
+        foreach (var program in new[] { "bash", "claude", "codex", "ssh", "scp", "sftp", "ftp", "lftp" })
+            output.WriteLine($"{program}: {ShellEnvironment.Find(program) ?? "not found"}");
         try
         {
             // Missing native WebKitGTK libraries surface as the exceptions caught below, reported
@@ -49,12 +48,12 @@ public static class Diagnose
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or InvalidOperationException)
         { output.WriteLine("web view: WebKitGTK missing (" + ex.Message + ")"); }
-        string fontNames;
+        string systemFamily;
         // "none" means no default typeface; "unknown" means the native library failed to load; an
         // empty family name prints "(no name)".
-        try { fontNames = SKTypeface.Default?.FamilyName ?? "none"; }
-        catch (Exception ex) when (ex is DllNotFoundException or TypeInitializationException) { fontNames = "unknown"; }
-        output.WriteLine("font: system default " + (fontNames.Length > 0 ? fontNames : "(no name)")
+        try { systemFamily = SKTypeface.Default?.FamilyName ?? "none"; }
+        catch (Exception ex) when (ex is DllNotFoundException or TypeInitializationException) { systemFamily = "unknown"; }
+        output.WriteLine("font: system default " + (systemFamily.Length > 0 ? systemFamily : "(no name)")
             + ", app default " + (LatinDefaultFont.ForThisSystem() ?? "the system's"));
         return 0;
     }
