@@ -326,9 +326,9 @@ function showForm(p, error) {
     h('input', { name, value: value || '', placeholder: t('Web_FolderPathHint'), 'data-field': name + ':' + l.paneKey, 'aria-label': t(key), onchange }),
     h('button', { type: 'button', onclick: e => send({ type: 'browseFolder', field: name + ':' + l.paneKey, path: e.target.previousSibling.value }) }, t('Web_BrowseFolder')));
   const folderBox = folderRow('directory', l.directory || folderFor(profile), 'Web_WorkingFolder', () => fields()), folder = folderBox.firstChild;
-  const submit = () => t(profile.endsWith('-resume') ? 'Web_Resume' : ['ssh', 'sftp'].includes(profile) ? 'Web_Connect' : ['scp', 'ftp'].includes(profile) ? 'Web_RunTransfer' : 'Web_Open');
-  const go = h('button', { type: 'submit', className: 'primary' }, submit());
-  const select = h('select', { 'aria-label': t('Web_Profile'), onchange: () => { profile = select.value; folder.value = folderFor(profile); go.textContent = submit(); fields(); } },
+  const submitLabel = () => t(profile.endsWith('-resume') ? 'Web_Resume' : ['ssh', 'sftp'].includes(profile) ? 'Web_Connect' : ['scp', 'ftp'].includes(profile) ? 'Web_RunTransfer' : 'Web_Open');
+  const go = h('button', { type: 'submit', className: 'primary' }, submitLabel());
+  const select = h('select', { 'aria-label': t('Web_Profile'), onchange: () => { profile = select.value; folder.value = folderFor(profile); go.textContent = submitLabel(); fields(); } },
     groups.map(([key, ids]) => h('optgroup', { label: t(key) }, ids.map(id => h('option', { value: id, selected: id === profile }, titles[id])))));
   const extra = h('div', { className: 'fields' });
   // A list of sessions or tasks; picking one marks its row.
@@ -358,24 +358,24 @@ function showForm(p, error) {
       if (profile === 'claude-resume') parts.push(h('div', {}, h('button', { type: 'button', onclick: () => open({ cloudPicker: true }) }, t('Web_BrowseCloud'))));
     }
     if (profile.startsWith('chatgpt-')) {
-      const tasks = h('div', { className: 'list', hidden: true, 'aria-label': t('Web_CloudTasks') }), more = h('button', { type: 'button', hidden: true }), rows = new Map();
+      const tasks = h('div', { className: 'list', hidden: true, 'aria-label': t('Web_CloudTasks') }), more = h('button', { type: 'button', hidden: true }), notes = new Map();
       const status = { applied: 'Applied', merged: 'Applied', error: 'Error', failed: 'Error', pending: 'Pending', ready: 'Ready' };
       const load = cursor => {
         Object.assign(more, { hidden: false, disabled: true, textContent: t(cursor ? 'Web_LoadingMoreTasks' : 'Web_LoadingSessions') });
         send({ type: 'listCloudSessions', requestId: p.cloud, cursor });
       };
       const shown = m => {
-        if (m.type === 'openCloudSessionResult') return rows.has(m.id) && (rows.get(m.id).textContent = m.message || t('Web_OpenedInCodex'));
+        if (m.type === 'openCloudSessionResult') return notes.has(m.id) && (notes.get(m.id).textContent = m.message || t('Web_OpenedInCodex'));
         tasks.append(...[].concat(m.message ? h('p', { className: 'error' }, m.message) : choice(m.sessions || [], tasks.childElementCount ? null : 'Web_NoCloudTasks',
           s => s.name || t('Web_UntitledTask'), s => status[String(s.status).toLowerCase()] ? t('Web_CloudTask' + status[String(s.status).toLowerCase()]) : s.status || '',
-          (s, row) => { rows.set(s.id, row.lastChild); row.lastChild.textContent = t('Web_OpeningInCodex'); send({ type: 'openCloudSession', requestId: p.cloud, id: s.id }); })));
+          (s, row) => { notes.set(s.id, row.lastChild); row.lastChild.textContent = t('Web_OpeningInCodex'); send({ type: 'openCloudSession', requestId: p.cloud, id: s.id }); })));
         Object.assign(more, { textContent: t('Web_LoadMore'), disabled: false, hidden: !m.nextCursor, onclick: () => load(m.nextCursor) });
       };
       parts.push(h('div', {}, h('button', { type: 'button', onclick: () => {
         cancelCloud();
         p.cloud = core.newKey();
         requests.set(p.cloud, shown);
-        rows.clear();
+        notes.clear();
         tasks.replaceChildren();
         tasks.hidden = false;
         load(null);
@@ -387,10 +387,10 @@ function showForm(p, error) {
   }
   function open(more) {
     const value = name => (p.form.querySelector(`[name=${name}]`) || { value: '' }).value.trim();
-    const fields = ['host', 'source', 'destination', 'sessionId'].filter(value).map(k => ({ [k]: value(k) }));
+    const entered = ['host', 'source', 'destination', 'sessionId'].filter(value).map(k => ({ [k]: value(k) }));
     cancelCloud();
     for (const k of Object.keys(l)) if (k !== 'paneKey') delete l[k];
-    Object.assign(l, { profile, directory: value('directory') }, ...fields, chosen.name && chosen.id === value('sessionId') ? { sessionName: chosen.name } : null, more);
+    Object.assign(l, { profile, directory: value('directory') }, ...entered, chosen.name && chosen.id === value('sessionId') ? { sessionName: chosen.name } : null, more);
     p.fromForm = true;
     changed();
     start(p);

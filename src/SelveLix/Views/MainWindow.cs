@@ -19,7 +19,6 @@ using SelveLix.Foundation;
 using SelveLix.Platform;
 using SelveLix.Resources;
 using SelveLix.Terminal;
-using AppSettings = SelveLix.Core.Deck.DeckSettings;
 
 namespace SelveLix.Views;
 
@@ -43,13 +42,13 @@ public sealed partial class MainWindow : Window
     {
         _workspaceScroll.Content = _workspaceTabs;
         AutomationProperties.SetName(_workspaceTabs, Strings.Web_WorkspaceTabs);
-        var add = Ui.GlyphButton("\uF10A", Strings.Web_NewWorkspace, () => WorkspaceCommand("add"));
+        var add = Ui.GlyphButton(Icons.Add, Strings.Web_NewWorkspace, () => WorkspaceCommand("add"));
         ToolTip.SetTip(add, Strings.Web_NewWorkspaceShortcut);
         _orientation = Ui.GlyphButton(GlyphPanelLeft, Strings.Web_MoveTabsLeft,
             () => WorkspaceCommand("orientation"));
-        var settings = Ui.GlyphButton("\uF6AA", Strings.Web_Settings,
+        var settings = Ui.GlyphButton(Icons.Settings, Strings.Web_Settings,
             () => Settings.Open());
-        _more = Ui.GlyphButton("\uE825", "Deck", () => { });
+        _more = Ui.GlyphButton(Icons.More, "Deck", () => { });
         _more.Click += (_, _) => MenuPlacement.ShowDropDown(AppMenu(), _more);
         ShowOrientation(false);
         var tabs = new DockPanel();
@@ -146,7 +145,7 @@ public sealed partial class MainWindow : Window
         button.ContextRequested += (_, e) => { MenuPlacement.OpenContext(menu, button, e); e.Handled = true; };
         var close = new Button
         {
-            Content = Ui.Icon("\uF36A", 11),
+            Content = Ui.Icon(Icons.Dismiss, 11),
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Padding = new Thickness(5),
@@ -309,7 +308,7 @@ partial class MainWindow
     private TaskCompletionSource? _closingSnapshot;
     private bool _finalizing, _allowClose;
 
-    private sealed record PaneInfo(string Key, string Profile, string Directory, string? SessionId, string? Name, DateTime Started);
+    private sealed record PaneInfo(string PaneKey, string Profile, string Directory, string? SessionId, string? SessionName, DateTime Started);
 
     public MainWindow()
     {
@@ -509,7 +508,7 @@ partial class MainWindow
             if (!_ready) return;
             if (type == "openSettings") { Settings.Open(); return; }
             if (type == "workspaces") { ShowWorkspaces(message); return; }
-            if (HandleWorkspaceMessage(type!, message)) return;
+            if (TryHandleMessage(type!, message)) return;
             id = Text(message, "id");
             // Pane ids must be non-blank and at most 128 characters.
             if (string.IsNullOrWhiteSpace(id) || id.Length > 128) return;
@@ -518,11 +517,11 @@ partial class MainWindow
                 // The message is cloned because the JsonDocument is disposed when this method
                 // returns, while PrepareStart keeps reading it after its awaits. A start for an id
                 // that is already running or pending is ignored.
-                if (!_panes.ContainsKey(id!) && !_pendingStarts.ContainsKey(id!)) PrepareStart(id!, message.Clone());
+                if (!_panes.ContainsKey(id) && !_pendingStarts.ContainsKey(id)) PrepareStart(id, message.Clone());
                 return;
             }
-            if (type == "close") { ClosePane(id!); return; }
-            if (!_panes.TryGetValue(id!, out var pane)) return;
+            if (type == "close") { ClosePane(id); return; }
+            if (!_panes.TryGetValue(id, out var pane)) return;
             switch (type)
             {
                 case "input": pane.Write(Text(message, "data") ?? ""); break;
@@ -551,10 +550,10 @@ partial class MainWindow
     private void Send(object message)
     {
         if (!_ready || _closing) return;
-        var script = System.Text.Json.JsonSerializer.Serialize(message, AppSettings.Json);
+        var json = System.Text.Json.JsonSerializer.Serialize(message, DeckSettings.Json);
         // The call is skipped if the page has not defined deckReceive yet. The serialized JSON is
         // used directly as a script literal.
-        _web.InvokeScript($"window.deckReceive && window.deckReceive({script})");
+        _web.InvokeScript($"window.deckReceive && window.deckReceive({json})");
     }
 
     private void PreferenceChanged(object? sender, PropertyChangedEventArgs e)
@@ -599,7 +598,7 @@ partial class MainWindow
         // GUID "D" form so keys compare consistently.
         var paneKey = Guid.Parse(Text(message, "paneKey") ?? "").ToString();
         var path = DeckSettings.CheckedFolder(Text(message, "directory") is { Length: > 0 } directory ? directory : settings.FolderFor(profile));
-        var command = Profiles.Resolve(profile, message, path, settings.Profiles.TryGetValue(profile, out var folderSettings) && folderSettings.BypassPermissions);
+        var command = Profiles.Resolve(profile, message, path, settings.Profiles.TryGetValue(profile, out var assistantSettings) && assistantSettings.BypassPermissions);
         int cols = Dimension(message, "cols"), rows = Dimension(message, "rows");
         // A pane's output and exit are forwarded to the page under its id.
         var pane = new PaneConnection();
@@ -617,7 +616,7 @@ partial class MainWindow
             pane.Start(command, path, cols, rows, data => Send(new { type = "output", id, data }),
                 code => { Send(new { type = "exit", id, code }); ClosePane(id); });
             CacheIdentity(info);
-            Send(new { type = "started", id, directory = path, sessionId = info.SessionId, sessionName = info.Name,
+            Send(new { type = "started", id, directory = path, sessionId = info.SessionId, sessionName = info.SessionName,
                 newChat = profile == "chatgpt-new" && info.SessionId == null });
         }
         catch
@@ -724,7 +723,7 @@ partial class MainWindow
         Avalonia.Threading.Dispatcher.UIThread.Post(() => { Close(); App.Quit(); });
     }
 
-    private bool HandleWorkspaceMessage(string type, JsonElement message)
+    private bool TryHandleMessage(string type, JsonElement message)
     {
         switch (type)
         {
@@ -758,13 +757,13 @@ partial class MainWindow
                 // the pane is a ChatGPT profile, and sessionId is a "D" form GUID. A message aimed
                 // at an earlier pane that reused the id is ignored.
                 if (_paneInfo.TryGetValue(id, out var identityInfo) &&
-                    identityInfo.Key == Text(message, "paneKey") &&
+                    identityInfo.PaneKey == Text(message, "paneKey") &&
                     identityInfo.Profile.StartsWith("chatgpt-", StringComparison.Ordinal) &&
                     Guid.TryParseExact(Text(message, "sessionId"), "D", out var sessionId))
                 {
                     _pendingCodex.Remove(id);
                     _nextLookup.Remove(id);
-                    var info = identityInfo with { SessionId = sessionId.ToString(), Name = Text(message, "sessionName") };
+                    var info = identityInfo with { SessionId = sessionId.ToString(), SessionName = Text(message, "sessionName") };
                     _paneInfo[id] = info;
                     CacheIdentity(info);
                 }
@@ -773,7 +772,7 @@ partial class MainWindow
                 var requested = Text(message, "id") ?? "";
                 var prefix = Text(message, "prefix") ?? "";
                 if (_paneInfo.TryGetValue(requested, out var chatGptInfo) &&
-                    chatGptInfo.Key == Text(message, "paneKey") &&
+                    chatGptInfo.PaneKey == Text(message, "paneKey") &&
                     chatGptInfo.Profile.StartsWith("chatgpt-", StringComparison.Ordinal) &&
                     ValidPrefix(prefix))
                 {
@@ -781,7 +780,7 @@ partial class MainWindow
                     // records the prefix rather than an outdated full id. The lookup waits if the
                     // pane is still in its retry delay.
                     _pendingCodex[requested] = (prefix, Text(message, "sessionName"));
-                    _identities.Remove(chatGptInfo.Key);
+                    _identities.Remove(chatGptInfo.PaneKey);
                     if (_state.Layout is { } pendingLayout) SaveLayout(pendingLayout);
                     if (DateTime.UtcNow >= _nextLookup.GetValueOrDefault(requested))
                         ResolveCodexIdentity(requested);
@@ -825,7 +824,7 @@ partial class MainWindow
         var kept = new HashSet<string>();
         // Pending prefixes are re-keyed from pane id to paneKey, because layout leaves carry only
         // paneKey. Entries whose pane has no PaneInfo are dropped.
-        var unresolved = _pendingCodex.Where(p => _paneInfo.ContainsKey(p.Key)).ToDictionary(p => _paneInfo[p.Key].Key, p => p.Value);
+        var unresolved = _pendingCodex.Where(p => _paneInfo.ContainsKey(p.Key)).ToDictionary(p => _paneInfo[p.Key].PaneKey, p => p.Value);
         if (layout["workspaces"] is JsonArray workspaces)
         {
             foreach (var item in workspaces)
@@ -868,7 +867,7 @@ partial class MainWindow
             leaf["sessionId"] = info.SessionId;
             // Once a full id is known, the prefix is removed so the full id wins on restore.
             leaf.Remove("sessionPrefix");
-            if (!string.IsNullOrWhiteSpace(info.Name)) leaf["sessionName"] = info.Name;
+            if (!string.IsNullOrWhiteSpace(info.SessionName)) leaf["sessionName"] = info.SessionName;
         }
     }
 
@@ -876,7 +875,7 @@ partial class MainWindow
     {
         // Identities without a session id are never cached.
         if (string.IsNullOrEmpty(info.SessionId)) return;
-        _identities[info.Key] = info;
+        _identities[info.PaneKey] = info;
         if (_state.Layout is { } layout) SaveLayout(layout);
     }
 
@@ -978,11 +977,11 @@ partial class MainWindow
             var matches = sessions.Where(s => s.Id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
             // No unique match yet. The finally block schedules a retry.
             if (matches.Length != 1) return;
-            var resolved = current with { SessionId = matches[0].Id, Name = pending.Name ?? matches[0].Name };
+            var resolved = current with { SessionId = matches[0].Id, SessionName = pending.Name ?? matches[0].Name };
             _paneInfo[id] = resolved;
             _pendingCodex.Remove(id);
             CacheIdentity(resolved);
-            Send(new { type = "metadata", id, sessionId = resolved.SessionId, sessionName = resolved.Name });
+            Send(new { type = "metadata", id, sessionId = resolved.SessionId, sessionName = resolved.SessionName });
         }
         catch (Exception error) when (!_closing && error is not OperationCanceledException) { StorageError(error); }
         catch (Exception) { }
@@ -1022,7 +1021,7 @@ partial class MainWindow
                     if (info.Profile == "claude-resume" && info.SessionId == null &&
                         (sessionId == null || !ClaudeSessions.HasConversation(directory, sessionId))) return info;
                     var name = activity?.Name ?? (sessionId is { } known ? ClaudeSessions.GetName(directory, known) : null);
-                    return info with { SessionId = sessionId, Directory = directory, Name = name };
+                    return info with { SessionId = sessionId, Directory = directory, SessionName = name };
                 }, _lifetime.Token);
                 // The result is applied only if the pane's info is still the exact record captured
                 // before the await (record value equality) and the lookup changed something.
@@ -1031,7 +1030,7 @@ partial class MainWindow
                 {
                     _paneInfo[id] = resolved;
                     CacheIdentity(resolved);
-                    Send(new { type = "metadata", id, directory = resolved.Directory, sessionId = resolved.SessionId, sessionName = resolved.Name });
+                    Send(new { type = "metadata", id, directory = resolved.Directory, sessionId = resolved.SessionId, sessionName = resolved.SessionName });
                 }
             }
         }
