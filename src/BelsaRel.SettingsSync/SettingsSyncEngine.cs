@@ -13,7 +13,7 @@ public sealed class SettingsSyncEngine : IDisposable
 {
     private static readonly TimeSpan s_period = TimeSpan.FromSeconds(1);
     private static readonly JsonSerializerOptions s_indented = new() { WriteIndented = true };
-    private readonly string _appId, _version, _remembered;
+    private readonly string _appId, _version, _folderFile;
     private readonly IReadOnlyList<SyncSetting> _settings;
     private readonly Action<Action> _post;
     private readonly object _gate = new();
@@ -33,7 +33,7 @@ public sealed class SettingsSyncEngine : IDisposable
         _version = version;
         _settings = settings;
         _post = post;
-        _remembered = Path.Combine(settingsFolder, "sync-folder.txt");
+        _folderFile = Path.Combine(settingsFolder, "sync-folder.txt");
     }
 
     /// <summary>Raised on the UI thread after values from the folder were applied.</summary>
@@ -57,7 +57,7 @@ public sealed class SettingsSyncEngine : IDisposable
     {
         lock (_gate)
         {
-            Folder = File.Exists(_remembered) ? File.ReadAllText(_remembered) : null;
+            Folder = File.Exists(_folderFile) ? File.ReadAllText(_folderFile) : null;
             _local = Snapshot();
         }
         _timer = new Timer(_ => Check(false), null, TimeSpan.Zero, s_period);
@@ -75,8 +75,8 @@ public sealed class SettingsSyncEngine : IDisposable
         if (answer == FolderAnswer.Neither) return;
         lock (_gate)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_remembered)!);
-            File.WriteAllText(_remembered, folder);
+            Directory.CreateDirectory(Path.GetDirectoryName(_folderFile)!);
+            File.WriteAllText(_folderFile, folder);
             Folder = folder;
             _seen = null;
             Problem = SyncFileProblem.None;
@@ -89,7 +89,7 @@ public sealed class SettingsSyncEngine : IDisposable
     {
         lock (_gate)
         {
-            File.Delete(_remembered);
+            File.Delete(_folderFile);
             Folder = null;
             _seen = null;
             Status = SyncStatusKind.Off;

@@ -18,7 +18,6 @@ using SelveLix;
 using SelveLix.Views;
 
 using BelsaRel.SettingsKit;
-using Ctl = BelsaRel.SettingsKit.SettingsUi;
 
 namespace SelveLix.Views;
 
@@ -138,9 +137,9 @@ public sealed class AboutView : StackPanel
             ("\uF4CC", Strings.Linux_AboutFeatureWorkspaces),
             ("\uEB61", Strings.Linux_AboutFeatureSplit),
             ("\uF1F9", Strings.Linux_AboutFeatureAi),
-            ("\uE790", Strings.Linux_AboutFeatureSsh),
-            ("\uF47F", Strings.Linux_AboutFeatureRestore),
-            ("\uF2F0", Strings.Linux_AboutOpenSource),
+            (Icons.LockClosed, Strings.Linux_AboutFeatureSsh),
+            (Icons.History, Strings.Linux_AboutFeatureRestore),
+            (Icons.Code, Strings.Linux_AboutOpenSource),
         })
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 3, 0, 3) };
@@ -190,12 +189,12 @@ public sealed class AboutView : StackPanel
         var build = BuildInfo.Current;
         // The built time uses the current culture's general short pattern, or Unknown when absent.
         // Revision and path rows become null when the build lacks them.
-        return Ctl.Group(
+        return SettingsUi.Group(
             Strings.About_ThisBuild,
             [
-                Ctl.Row(Strings.About_Built, build.BuiltAt?.ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? Strings.About_Unknown),
-                build.SourceRevision is { } source ? Ctl.Row(Strings.About_Revision, source) : null,
-                build.ExecutablePath is { } path ? Ctl.Row(Strings.About_Path, path) : null,
+                SettingsUi.Row(Strings.About_Built, build.BuiltAt?.ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? Strings.About_Unknown),
+                build.SourceRevision is { } source ? SettingsUi.Row(Strings.About_Revision, source) : null,
+                build.ExecutablePath is { } path ? SettingsUi.Row(Strings.About_Path, path) : null,
             ]);
     }
 }

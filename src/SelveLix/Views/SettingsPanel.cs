@@ -21,7 +21,7 @@ namespace SelveLix.Views;
 /// </summary>
 internal sealed class SettingsPanel
 {
-	private readonly MainWindow _window;
+	private readonly MainWindow _mainWindow;
 	private SettingsSection _last;
 	private ContentControl? _page;
 	private Func<Control>? _build;
@@ -30,7 +30,7 @@ internal sealed class SettingsPanel
 	private const string GlyphChat = "\uF287";
 	private const string GlyphPrivacy = "\uE790";
 	internal static readonly K.SettingsAccent DeckAccent = new(App.Accent, App.AccentDark, App.OnAccent, App.OnAccentDark, App.AccentTextDark);
-	public SettingsPanel(MainWindow window) { _window = window; }
+	public SettingsPanel(MainWindow window) { _mainWindow = window; }
 
 	internal K.SettingsWindow? Window { get; private set; }
 	public bool IsOpen => Window != null;
@@ -58,9 +58,9 @@ internal sealed class SettingsPanel
 			Window = null;
 			_page = null;
 			_build = null;
-			if (_window.IsVisible) _window.FocusTerminal();
+			if (_mainWindow.IsVisible) _mainWindow.FocusTerminal();
 		};
-		window.Show(_window);
+		window.Show(_mainWindow);
 	}
 
 	public void Close() => Window?.Close();
@@ -99,12 +99,12 @@ internal sealed class SettingsPanel
 		{
 			Sections =
 			[
-				Section(SettingsSection.General, "\uF6AA", GeneralPage),
+				Section(SettingsSection.General, Icons.Settings, GeneralPage),
 				Section(SettingsSection.Console, GlyphConsole, ConsolePage),
 				Section(SettingsSection.Claude, GlyphBot, () => AssistantPage(["claude-new", "claude-resume"], S.Assistant_ClaudeBypass, S.Assistant_ClaudeBypassNote)),
 				Section(SettingsSection.ChatGpt, GlyphChat, () => AssistantPage(["chatgpt-new", "chatgpt-resume"], S.Assistant_CodexBypass, S.Assistant_CodexBypassNote)),
 				Section(SettingsSection.Privacy, GlyphPrivacy, PrivacyPage),
-				new K.SettingsSection(SettingsSection.About.ToString()!, S.Settings_About, K.SettingsIcon.Glyph("\uF4A4", Icons.Regular), ctx => Page(SettingsSection.About, () =>
+				new K.SettingsSection(SettingsSection.About.ToString()!, S.Settings_About, K.SettingsIcon.Glyph(Icons.Info, Icons.Regular), ctx => Page(SettingsSection.About, () =>
 				{
 					// Cleared first so a refresh does not append the links a second time.
 					links.Clear();
@@ -115,7 +115,7 @@ internal sealed class SettingsPanel
 					if (!ReviewWindow.IsSent) links.Add(new K.SettingsLinkItem(S.Review_Command, null, ReviewWindow.ShowSingle));
 					// Acknowledgements go on top of the settings window while it is open,
 					// otherwise on top of the main window.
-					links.Add(new K.SettingsLinkItem(S.About_Acknowledgements, null, () => { var w = Window ?? (Window)_window; AboutView.ShowAcknowledgements(w); }));
+					links.Add(new K.SettingsLinkItem(S.About_Acknowledgements, null, () => AboutView.ShowAcknowledgements(Window ?? (Window)_mainWindow)));
 					links.Add(new K.SettingsLinkItem(S.Coffee_Link, AppInstallCount.CoffeeAddress.OriginalString));
 					return AboutPage(ctx);
 				})),
@@ -191,7 +191,7 @@ internal sealed class SettingsPanel
 		// only while the choice differs from the language this page started with.
 		var startedWith = preferences.Language ?? "";
 		var entries = new List<(string Label, string Value)> { (S.Settings_LanguageWindows, "") };
-		entries.AddRange(AppLanguage.Languages.Select(l => (l.Item2, l.Item1)));
+		entries.AddRange(AppLanguage.Languages.Select(l => (l.Name, l.Code)));
 		var restart = K.SettingsUi.Row(S.Settings_LanguageRestartNote, control: K.SettingsUi.Button(S.Settings_LanguageRestart, App.Restart, K.SettingsButtonKind.Normal, true));
 		restart.IsVisible = false;
 		var language = Ui.Choice(entries, startedWith, chosen =>
@@ -201,7 +201,7 @@ internal sealed class SettingsPanel
 		}, 200);
 		return K.SettingsUi.Page(
 			K.SettingsUi.Group(null, [K.SettingsUi.Row(S.Settings_Appearance, control: appearance), K.SettingsUi.Row(S.Settings_Language, control: language), restart]),
-			SettingsSyncGroup.Build(_window, Refresh),
+			SettingsSyncGroup.Build(_mainWindow, Refresh),
 			K.SettingsUi.Group(S.Settings_Review,
 			[
 				ReviewRow(),
@@ -310,11 +310,11 @@ internal sealed class SettingsPanel
 		Avalonia.Automation.AutomationProperties.SetName(field.Box, title);
 		// Last committed text. Committing unchanged text skips validation and saving and hides any
 		// stale error.
-		string saved2 = value;
+		string committed = value;
 		void Commit()
 		{
 			var folder = field.Text.Trim();
-			if (folder == saved2) { error.IsVisible = false; return; }
+			if (folder == committed) { error.IsVisible = false; return; }
 			try
 			{
 				// Empty text is accepted only when allowEmpty is set. Otherwise CheckedFolder
@@ -322,9 +322,9 @@ internal sealed class SettingsPanel
 				// types are not caught here.
 				var resolved = allowEmpty && folder.Length == 0 ? "" : DeckSettings.CheckedFolder(folder);
 				save(resolved);
-				// The field and saved2 take the resolved form, so the next comparison is against
+				// The field and committed take the resolved form, so the next comparison is against
 				// what was stored.
-				saved2 = field.Text = resolved;
+				committed = field.Text = resolved;
 				error.IsVisible = false;
 			}
 			catch (ArgumentException ex) { error.Text = ex.Message; error.IsVisible = true; }
@@ -336,7 +336,7 @@ internal sealed class SettingsPanel
 		{
 			// An empty field opens the picker at the console's default folder.
 			var expanded = field.Text.Trim().Length > 0 ? DeckSettings.ExpandFolder(field.Text) : Preferences.Shared.DefaultDirectory;
-			var parent = Window ?? (TopLevel)_window;
+			var parent = Window ?? (TopLevel)_mainWindow;
 			// Only a folder that exists is passed as the start location.
 			var current = Directory.Exists(expanded) ? await parent.StorageProvider.TryGetFolderFromPathAsync(expanded) : null;
 			var results = await parent.StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = S.Settings_ChooseFolderTitle, AllowMultiple = false, SuggestedStartLocation = current });

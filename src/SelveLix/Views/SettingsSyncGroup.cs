@@ -24,7 +24,7 @@ internal static class SettingsSyncGroup
 		var folder = engine.Folder;
 		string? picked = null;
 		var question = K.SettingsUi.Row(SyncTexts.Question, extra: K.SettingsUi.Buttons(Enum.GetValues<FolderAnswer>()
-			.Select(answer => (Control)K.SettingsUi.Button(SyncTexts.Answer(answer), () => { engine.Choose(picked!, answer); refresh(); }))
+			.Select(answer => K.SettingsUi.Button(SyncTexts.Answer(answer), () => { engine.Choose(picked!, answer); refresh(); }))
 			.ToArray()));
 		// Shown only after picking a folder that already holds settings.
 		question.IsVisible = false;

@@ -87,7 +87,7 @@ internal sealed class Table<T> : DockPanel where T : class
             if (column.BrushKey?.Invoke(item) is { } key) cell.Brush(TextBlock.ForegroundProperty, key);
             // The tooltip keeps the full text reachable once it is trimmed; empty cells get none.
             if (value.Length > 0) ToolTip.SetTip(cell, value);
-            return (Control)cell;
+            return cell;
         }).ToList();
         var grid = Cells(cells);
         // Screen readers hear the non-empty cells joined by commas, e.g. "main, 3 files".
