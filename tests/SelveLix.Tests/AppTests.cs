@@ -47,7 +47,7 @@ public class AppTests
 }
 
 /// <summary>
-/// The program's jobs as it joins them. They change the console, the environment or the bus name
+/// Runs the program's entry points and app-wide parts. They change the console, the environment or the bus name
 /// for the whole process, so they run alone.
 /// </summary>
 [Collection("Environment")]

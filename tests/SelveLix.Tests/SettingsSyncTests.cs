@@ -73,8 +73,7 @@ public sealed class SettingsSyncTests : IDisposable
     public void InvalidFileIsReportedAndLeftUntouched(string json, SyncFileProblem problem)
     {
         WriteShared(json);
-        var p = Prefs("a");
-        var (engine, applied) = Engine(p, "a");
+        var (engine, applied) = Engine(Prefs("a"), "a");
         engine.Choose(Shared, FolderAnswer.UseThisComputersSettings);
         Assert.Equal((SyncStatusKind.Invalid, problem), (engine.Status, engine.Problem));
         engine.Choose(Shared, FolderAnswer.UseFolderSettings);
